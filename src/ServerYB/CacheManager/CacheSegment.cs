@@ -1,0 +1,11 @@
+using System.Web;
+
+namespace ServerYB
+{
+    public enum CacheSegment
+    {
+        Common,
+        Personal,
+        Management
+    }
+}

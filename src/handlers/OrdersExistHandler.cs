@@ -1,0 +1,11 @@
+using System;
+
+using VellevanX.Core;
+using VellevanX.Core.DBContext;
+
+namespace ServerYB.Handlers
+{
+    public class OrdersExistHandler : HandlerBase<Boolean>
+    {
+    }
+}
