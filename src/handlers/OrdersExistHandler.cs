@@ -7,5 +7,9 @@ namespace ServerYB.Handlers
 {
     public class OrdersExistHandler : HandlerBase<Boolean>
     {
+        protected override void UpdateResponse(System.Web.HttpContext context)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -1,7 +1,5 @@
-using ExifReader;
 using Newtonsoft.Json;
 using VellevanX.Core;
-using VellevanX.Core.Enums;
 using VellevanX.Core.Helpers;
 using VellevanX.Core.Objects;
 using VellevanX.Core.Utility;
@@ -179,7 +177,7 @@ namespace ServerYB.Handlers
             parms.Add(new SqlParameter("@orderNumber", orderNumber));
 
             DBHelper dbhelper = new DBHelper("default", "default");
-            using (SqlDataReader reader = dbhelper.GetQueryReader("VellevanX.AcctMgmt_GetIDDOrderForCancel", parms))
+            using (IDataReader reader = dbhelper.GetQueryReader("VellevanX.AcctMgmt_GetIDDOrderForCancel", parms))
             {
                 while (reader.Read())
                 {

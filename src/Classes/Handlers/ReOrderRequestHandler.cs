@@ -6,17 +6,9 @@ using System.Data.SqlClient;
 using System.Web;
 using System.Web.Security;
 using VellevanX.Core;
-using VellevanX.Core.Enums;
-using VellevanX.Core.Enums.FacetService;
 using VellevanX.Core.Helpers;
-using VellevanX.Core.Cards;
-using VellevanX.Core.Menu;
-using VellevanX.Core.IService.Model;
-using VellevanX.Core.IService.Wcf;
 using VellevanX.Core.Objects;
 using VellevanX.Core.Utility;
-using VellevanX.Core.Utility.Reorder;
-using VellevanX.Core.Storage;
 
 namespace ServerYB.Handlers
 {

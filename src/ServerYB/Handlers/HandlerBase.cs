@@ -5,6 +5,7 @@ using VellevanX.Core.Helpers;
 using VellevanX.Core.Logger;
 using VellevanX.Core.Utility;
 using ServerYB.Model;
+using Account = VellevanX.Core.Objects.Account;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,7 +13,6 @@ using System.Threading;
 using System.Web;
 using VellevanX.Core.Schemas.UserProject;
 using VellevanX.Core.Objects;
-using Affirma.ThreeSharp.Model;
 using System.Collections.Specialized;
 using Newtonsoft.Json;
 using System.IO;
@@ -20,7 +20,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using Affirma.ThreeSharp.Wrapper;
 using Affirma.ThreeSharp;
-using Amazon;
 
 namespace ServerYB.Handlers
 {

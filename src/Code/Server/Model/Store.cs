@@ -7,7 +7,6 @@ using System;
 
 using System.Data.SqlClient;
 using System.Web.UI;
-using VellevanX.Core.Flags;
 
 namespace ServerYB.Model {
 	public class Store {

@@ -10,7 +10,6 @@ using SystemEventLog = VellevanX.Core.Logger.Logger.SystemEventLog;
 using VellevanX.Core.Schemas.UserProject;
 using VellevanX.Core.UpdateProject;
 using VellevanX.Core.Utility;
-using VellevanX.Core.Schemas.Order;
 using System.Security.Cryptography;
 
 public partial class FinalizeUserProjectPersonalization : System.Web.UI.Page

@@ -14,7 +14,6 @@ using VellevanX.Core.Schemas.UserProject;
 using VellevanX.Core.UpdateProject;
 using VellevanX.Core.Utility;
 using System.Text;
-using VellevanX.Core.Schemas.Order;
 using System.IO;
 using System.Security.Cryptography;
 using System.Runtime.InteropServices; //for QueryPerformanceCounter

@@ -1,0 +1,23 @@
+using System.IO;
+using System.IO.Compression;
+using System.Text;
+
+namespace Core.Helpers
+{
+    public static class CompressHelper
+    {
+        public enum TextEncoding { UTF8, ASCII, Unicode }
+
+        public static bool IsGZipSupported(string acceptEncoding)
+        {
+            return !string.IsNullOrEmpty(acceptEncoding) && acceptEncoding.ToLower().Contains("gzip");
+        }
+
+        public static string GZipDecompressToString(byte[] data, TextEncoding encoding)
+        {
+            using (var zip = new GZipStream(new MemoryStream(data), CompressionMode.Decompress))
+            using (var text = new StreamReader(zip, encoding == TextEncoding.ASCII ? Encoding.ASCII : encoding == TextEncoding.Unicode ? Encoding.Unicode : Encoding.UTF8))
+                return text.ReadToEnd();
+        }
+    }
+}
