@@ -13,7 +13,7 @@ namespace ServerYB.Tests
         public const string Url = "http://127.0.0.1:8080/";
         public const string Db = "Host=127.0.0.1;Port=5432;Database=yearbook;Username=yearbook;Password=yearbook";
         public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
-        static readonly HttpClient Client = new HttpClient();
+        static readonly HttpClient Client = new HttpClient(new HttpClientHandler { UseCookies = false });
 
         public static string Get(string path)
         {
@@ -43,6 +43,17 @@ namespace ServerYB.Tests
                     return cmd.ExecuteScalar();
                 }
             }
+        }
+
+        public const string InstallationID = "6f1c2b0e-4a57-4c1e-9d38-2b7f0e5a9c11";
+
+        /// <summary>Creates an account through CreateAccountHandler and logs it in: answers its id and token.</summary>
+        public static (string id, string token) Account(string first = "Ann", string last = "Lee")
+        {
+            string email = Unique(first.ToLower()) + "@example.org";
+            Post("CreateAccountHandler.ashx", new Dictionary<string, string> { ["email"] = email, ["password"] = "secret12", ["firstName"] = first, ["lastName"] = last });
+            var data = Newtonsoft.Json.Linq.JObject.Parse(Post("AccountDetailHandler.ashx", new Dictionary<string, string> { ["email"] = email, ["password"] = "secret12" }))["data"];
+            return ((string)data["userID"], (string)data["token"]);
         }
 
         public static string Unique(string prefix)

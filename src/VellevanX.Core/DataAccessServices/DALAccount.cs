@@ -40,7 +40,7 @@ namespace VellevanX.Core.DataAccessServices
                 account.ID = token.token.accountID;
                 account.IsNew = false;
             }
-            else if (account.ID == null)
+            else
             {
                 account.ID = Guid.NewGuid().ToString();
                 account.IsNew = true;
