@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 using VellevanX.Core;
 using VellevanX.Core.DBContext;
@@ -9,7 +10,16 @@ namespace ServerYB.Handlers
     {
         protected override void UpdateResponse(System.Web.HttpContext context)
         {
-            throw new NotImplementedException();
+            long bookID;
+            response.data = false;
+
+            if (long.TryParse(parameter["bookID"], out bookID))
+            {
+                using (VellevanXDataContext db = VellevanXDataContext.GetInstance())
+                {
+                    response.data = db.BookDetails.Any(b => b.projectPK == bookID && (b.hasOrders == true || b.hasPreOrders == true));
+                }
+            }
         }
     }
 }

@@ -56,6 +56,27 @@ namespace ServerYB.Tests
             return ((string)data["userID"], (string)data["token"]);
         }
 
+        public static System.Guid Store(string ownerID, string name, string path)
+        {
+            var id = System.Guid.NewGuid();
+            Sql("INSERT INTO \"UserStores\" (id, \"userID\", name, path, \"modificationTimestamp\") VALUES (@p0, @p1, @p2, @p3, now())", id, ownerID, name, path);
+            return id;
+        }
+
+        public const string ProjectXml = "<project><name>{0}</name><preferences><coverType hard=\"true\" soft=\"false\" eBook=\"true\"/></preferences>"
+            + "<sections><section type=\"2\" id=\"s1\" title=\"Sports &amp; Clubs\"/><section type=\"5\" id=\"s2\" title=\"Portraits\"/></sections></project>";
+
+        /// <summary>A project of ownerID, listed in store at path when store is given.</summary>
+        public static long Book(string ownerID, string title, System.Guid? store = null, string path = null, int flags = 0)
+        {
+            long pk = (long)Sql("INSERT INTO \"UserProjects\" (\"userID\", \"clientID\", \"projectTitle\", \"projectXML\", flags) VALUES (@p0, @p1, @p2, @p3, @p4) RETURNING pk",
+                ownerID, Unique("c"), title, string.Format(ProjectXml, title), flags);
+            if (store != null)
+                Sql("INSERT INTO \"UserProjectStores\" (\"storeID\", \"projectPK\", path, \"orderEnabled\", \"orderType\", \"hardRetail\") VALUES (@p0, @p1, @p2, true, 1, 40)",
+                    store.Value, pk, path ?? title.ToLower());
+            return pk;
+        }
+
         public static string Unique(string prefix)
         {
             return prefix + Guid.NewGuid().ToString("N").Substring(0, 8);

@@ -40,7 +40,7 @@ namespace ServerYB.Handlers
         {
             get
             {
-                return true;
+                return false;
             }
         }
 
