@@ -20,7 +20,11 @@ namespace VellevanX.Core.DBContext
 
         public void QueueEmail()
         {
-            throw new NotImplementedException();
+            using (var db = VellevanXDataContext.GetInstance())
+            {
+                db.UserEmails.InsertOnSubmit(this);
+                db.SubmitChanges();
+            }
         }
     }
 }
