@@ -89,6 +89,7 @@ namespace VellevanX.Core.DBContext
         [Column] public long version { get; set; }
         [Column] public long? parentProjectPK { get; set; }
         [Column] public Guid? storeID { get; set; }
+        [Column] public DateTime? publishedTimestamp { get; set; }
         [Column] public DateTime creationTimestamp { get; set; }
         [Column] public DateTime modificationTimestamp { get; set; }
 

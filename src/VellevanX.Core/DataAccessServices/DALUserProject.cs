@@ -54,15 +54,63 @@ namespace VellevanX.Core.DataAccessServices
             }
         }
 
+        /// <summary>
+        /// The user's personal copy of the book that the store sells, made on the first call. A store that does not sell
+        /// the book answers FAILURE, one that does not let it be personalized AYB_NOT_ALLOWED.
+        /// </summary>
         public PublishedUserProject GetPersonalizedPages(out long id, string accountID, Guid installationID, long parentProjectID,
             string clientID, string title, string thumbnail, string storeID, out ReturnCodes returnCode)
         {
-            throw new NotImplementedException();
+            id = -1;
+            Guid store;
+            using (var db = VellevanXDataContext.GetInstance())
+            {
+                UserProjectStore book = Guid.TryParse(storeID, out store) ? db.UserProjectStores.FirstOrDefault(b => b.storeID == store && b.projectPK == parentProjectID) : null;
+                returnCode = book == null ? ReturnCodes.FAILURE : !book.enablePersonalization ? ReturnCodes.AYB_NOT_ALLOWED : ReturnCodes.SUCCESS;
+                if (returnCode != ReturnCodes.SUCCESS)
+                    return null;
+
+                UserProject parent = book.UserProject;
+                UserProject personal = db.UserProjects.FirstOrDefault(p => p.userID == accountID && p.parentProjectPK == parentProjectID && p.storeID == store);
+                if (personal == null)
+                {
+                    personal = new UserProject
+                    {
+                        userID = accountID,
+                        clientID = string.IsNullOrEmpty(clientID) ? Guid.NewGuid().ToString() : clientID,
+                        projectTitle = string.IsNullOrEmpty(title) ? parent.projectTitle : title,
+                        thumbnailURL = string.IsNullOrEmpty(thumbnail) ? parent.thumbnailURL : thumbnail,
+                        yearbookYearEnding = parent.yearbookYearEnding,
+                        projectXML = parent.projectXML,
+                        parentProjectPK = parent.pk,
+                        storeID = store,
+                        creationTimestamp = DateTime.Now,
+                        modificationTimestamp = DateTime.Now
+                    };
+                    db.UserProjects.InsertOnSubmit(personal);
+                    db.SubmitChanges();
+                }
+                id = personal.pk;
+                Project xml = parent.projectXML == null ? new Project() : XMLValidator.FromXML<Project>(parent.projectXML);
+                return new PublishedUserProject { id = personal.pk, parentID = parent.pk, name = personal.projectTitle, sections = xml.sections };
+            }
         }
 
+        /// <summary>Publishes the account's personal book; orderType is that of the store book it was made from.</summary>
         public bool FinalizePersonalizedPages(long projectID, string accountID, out int orderType)
         {
-            throw new NotImplementedException();
+            orderType = 0;
+            using (var db = VellevanXDataContext.GetInstance())
+            {
+                UserProject personal = db.UserProjects.FirstOrDefault(p => p.pk == projectID && p.userID == accountID && p.parentProjectPK != null);
+                UserProjectStore book = personal == null ? null : db.UserProjectStores.FirstOrDefault(b => b.storeID == personal.storeID && b.projectPK == personal.parentProjectPK);
+                if (book == null)
+                    return false;
+                personal.publishedTimestamp = personal.modificationTimestamp = DateTime.Now;
+                db.SubmitChanges();
+                orderType = book.orderType;
+                return true;
+            }
         }
     }
 }
