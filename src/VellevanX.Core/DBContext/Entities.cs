@@ -229,3 +229,17 @@ namespace VellevanX.Core.DBContext
         public short orderStatus { get; set; }
     }
 }
+
+namespace VellevanX.Core.DBContext
+{
+    [Table(Name = "UserProjectChanges")]
+    public class UserProjectChange : Entity
+    {
+        [Column(IsPrimaryKey = true)] public long projectPK { get; set; }
+        [Column(IsPrimaryKey = true)] public long version { get; set; }
+        [Column] public string accountID { get; set; }
+        [Column] public Guid installationID { get; set; }
+        [Column] public string changeXML { get; set; }
+        [Column] public DateTime creationTimestamp { get; set; }
+    }
+}

@@ -63,6 +63,16 @@ CREATE TABLE "UserProjects" (
     "modificationTimestamp" timestamp NOT NULL DEFAULT now()
 );
 
+CREATE TABLE "UserProjectChanges" (
+    "projectPK" bigint NOT NULL REFERENCES "UserProjects",
+    version bigint NOT NULL,
+    "accountID" text NOT NULL,
+    "installationID" uuid NOT NULL,
+    "changeXML" text NOT NULL,
+    "creationTimestamp" timestamp NOT NULL DEFAULT now(),
+    PRIMARY KEY ("projectPK", version)
+);
+
 CREATE TABLE "UserProjectOptions" (
     "userProjectPK" bigint PRIMARY KEY REFERENCES "UserProjects",
     "coverOptions" integer NOT NULL DEFAULT 0

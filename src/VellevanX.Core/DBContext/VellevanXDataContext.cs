@@ -43,6 +43,7 @@ namespace VellevanX.Core.DBContext
         public EntityTable<BatchRelease> BatchReleases { get { return Table<BatchRelease>(); } }
         public EntityTable<UserProjectCollaborationRequest> UserProjectCollaborationRequests { get { return Table<UserProjectCollaborationRequest>(); } }
         public EntityTable<DBEmailTemplate> DBEmailTemplates { get { return Table<DBEmailTemplate>(); } }
+        public EntityTable<UserProjectChange> UserProjectChanges { get { return Table<UserProjectChange>(); } }
         public EntityTable<UserEmail> UserEmails { get { return Table<UserEmail>(); } }
         public EntityTable<VellevanX.Core.Objects.UserProjectStorePreOrder> UserProjectStorePreOrders { get { return Table<VellevanX.Core.Objects.UserProjectStorePreOrder>(); } }
         public EntityTable<BookDetail> BookDetails { get { return Table<BookDetail>(); } }

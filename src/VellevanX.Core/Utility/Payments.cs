@@ -59,8 +59,4 @@ namespace VellevanX.Core.Utility
         public int GetQueryRowCount(string procedure, List<SqlParameter> parameters) { throw new NotImplementedException(); }
     }
 
-    public class SaveLogs
-    {
-        public void SaveLogToS3(string log, long projectID, string accountID, Guid installationID, string url, bool success) { throw new NotImplementedException(); }
-    }
 }
