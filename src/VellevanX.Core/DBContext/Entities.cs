@@ -189,9 +189,10 @@ namespace VellevanX.Core.DBContext
     [Table(Name = "BatchReleases")]
     public class BatchRelease : Entity
     {
-        public const int STATUS_COMPLETE = (int)PreOrderStatus.Complete;
+        /// <summary>A batch's status, and that of its pre-orders, in the numbers of order statuses.</summary>
+        public enum PreOrderStatus { Pending = 0, Complete = 8, Cancelled = 210 }
 
-        public enum PreOrderStatus { Pending = 0, Processing = 1, Complete = 2 }
+        public const int STATUS_COMPLETE = (int)PreOrderStatus.Complete;
 
         [Column(IsPrimaryKey = true)] public Guid batchID { get; set; }
         [Column] public long projectPK { get; set; }

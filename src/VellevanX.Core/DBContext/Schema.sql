@@ -116,7 +116,14 @@ CREATE TABLE "Orders" (
     "firstName" text,
     "lastName" text,
     "orderStatus" smallint NOT NULL DEFAULT 2,
-    "orderDate" timestamp NOT NULL DEFAULT now()
+    "orderDate" timestamp NOT NULL DEFAULT now(),
+    total real NOT NULL DEFAULT 0,
+    "paymentGateway" text,
+    "paymentResult" text,        -- the gateway's answer: CC:<id> Verisign, BT:<id> Braintree, PP:<id> PayPal
+    "yearbookPaymentProcessor" boolean NOT NULL DEFAULT true,
+    "isIDD" boolean NOT NULL DEFAULT false,
+    "taxDocumentCode" text,      -- set when the tax came from the tax service
+    "taxCancelled" boolean NOT NULL DEFAULT false
 );
 
 CREATE TABLE "OrderItems" (
@@ -134,11 +141,31 @@ CREATE TABLE "UserProjectStorePreOrders" (
     "storeID" uuid NOT NULL,
     "projectPK" bigint NOT NULL,
     "userID" text,
+    "batchID" uuid,
+    "firstName" text,
+    "lastName" text,
+    "emailAddress" text,
+    "vellevanSKU" text NOT NULL DEFAULT 'YBHARD',
     "verisignResultCode" integer,
-    "preOrderStatus" smallint NOT NULL DEFAULT 0,
+    "preOrderStatus" smallint NOT NULL DEFAULT 0,   -- order statuses: 8 complete, 210 cancelled
     style smallint NOT NULL DEFAULT 1,
     quantity integer NOT NULL DEFAULT 1,
+    price real NOT NULL DEFAULT 0,
+    "paymentGateway" text,
+    "paymentResult" text,
+    "yearbookPaymentProcessor" boolean NOT NULL DEFAULT true,
+    "taxDocumentCode" text,
+    "taxCancelled" boolean NOT NULL DEFAULT false,
+    "orderNumber" text,
     "preOrderDate" timestamp NOT NULL DEFAULT now()
+);
+
+CREATE TABLE "Refunds" (
+    "refundPK" serial PRIMARY KEY,
+    "orderNumber" text NOT NULL,
+    amount double precision NOT NULL,
+    status char(1) NOT NULL DEFAULT 'P',   -- P pending, A accepted
+    "refundResult" text
 );
 
 CREATE TABLE "BatchReleases" (
@@ -289,3 +316,41 @@ CREATE FUNCTION "IsBookManagementCurrentForID"(id bigint, as_of timestamp) RETUR
 CREATE FUNCTION "IsBookDataCurrentForUser"(id text, as_of timestamp) RETURNS boolean AS $$ SELECT NOT EXISTS (SELECT 1 FROM "BookDataChangedSince"(as_of) c WHERE c."ownerID" = id) $$ LANGUAGE sql STABLE;
 CREATE FUNCTION "IsBookPersonalizationCurrentForUser"(id text, as_of timestamp) RETURNS boolean AS $$ SELECT NOT EXISTS (SELECT 1 FROM "PersonalizationChangedSince"(as_of) c WHERE c."ownerID" = id) $$ LANGUAGE sql STABLE;
 CREATE FUNCTION "IsBookManagementCurrentForUser"(id text, as_of timestamp) RETURNS boolean AS $$ SELECT NOT EXISTS (SELECT 1 FROM "ManagementChangedSince"(as_of) c WHERE c."ownerID" = id) $$ LANGUAGE sql STABLE;
+
+-- Turns the pending pre-orders of a book in a batch (only its eBook ones for an eYearbook release) into orders,
+-- queueing an invoice e-mail for each when asked; answers how many were converted.
+CREATE FUNCTION "ConvertPreOrders"(project_pk bigint, batch_id uuid, ebook_only boolean, gateway text, send_invoice boolean) RETURNS integer AS $$
+    WITH pending AS (
+        SELECT * FROM "UserProjectStorePreOrders"
+        WHERE "projectPK" = project_pk AND "batchID" = batch_id AND "preOrderStatus" NOT IN (8, 210) AND (NOT ebook_only OR style = 4)),
+    orders AS (
+        INSERT INTO "Orders" ("orderNumber", "projectPK", "storeID", "userID", "firstName", "lastName", total, "paymentGateway", "paymentResult", "yearbookPaymentProcessor")
+        SELECT 'O' || substr("preOrderNumber", 2), "projectPK", "storeID", "userID", "firstName", "lastName", price * quantity,
+               coalesce(gateway, "paymentGateway"), "paymentResult", "yearbookPaymentProcessor" FROM pending RETURNING "orderNumber"),
+    items AS (
+        INSERT INTO "OrderItems" ("orderNumber", line, "vellevanSKU", style, quantity, price)
+        SELECT 'O' || substr("preOrderNumber", 2), 1, "vellevanSKU", style, quantity, price FROM pending),
+    invoices AS (
+        INSERT INTO "UserEmails" ("fromAddress", "toAddresses", subject, "bodyText", "emailType")
+        SELECT 'Yearbook Orders<noreply@yearbooks.example>', "emailAddress", 'Invoice for order O' || substr("preOrderNumber", 2),
+               'Your pre-order ' || "preOrderNumber" || ' is now order O' || substr("preOrderNumber", 2) || ': ' || quantity || ' x ' || "vellevanSKU" || ', ' || price * quantity,
+               'Invoice'
+        FROM pending WHERE send_invoice AND "emailAddress" IS NOT NULL),
+    converted AS (
+        UPDATE "UserProjectStorePreOrders" p SET "preOrderStatus" = 8, "orderNumber" = 'O' || substr(p."preOrderNumber", 2)
+        FROM pending WHERE p."preOrderNumber" = pending."preOrderNumber" RETURNING 1)
+    SELECT count(*)::integer FROM converted
+$$ LANGUAGE sql;
+
+CREATE SCHEMA "VellevanX";
+
+-- The status of the IDD (direct delivery) order of that number, if it is one.
+CREATE FUNCTION "VellevanX"."AcctMgmt_GetIDDOrderForCancel"("orderNumber" text) RETURNS TABLE ("orderNumber" text, "orderStatus" smallint) AS $$
+    SELECT o."orderNumber", o."orderStatus" FROM "Orders" o WHERE o."orderNumber" = $1 AND o."isIDD"
+$$ LANGUAGE sql STABLE;
+
+-- Sets a refund's status (and the gateway's answer); answers the rows changed.
+CREATE FUNCTION "CSI_SetRefundStatus"("refundPK" integer, status text, "refundResult" text DEFAULT NULL) RETURNS integer AS $$
+    WITH done AS (UPDATE "Refunds" r SET status = $2, "refundResult" = coalesce($3, r."refundResult") WHERE r."refundPK" = $1 RETURNING 1)
+    SELECT count(*)::integer FROM done
+$$ LANGUAGE sql;
