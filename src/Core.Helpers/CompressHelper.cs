@@ -6,7 +6,7 @@ namespace Core.Helpers
 {
     public static class CompressHelper
     {
-        public enum TextEncoding { UTF8, ASCII, Unicode }
+        public enum TextEncoding { UTF8 }
 
         public static bool IsGZipSupported(string acceptEncoding)
         {
@@ -16,7 +16,7 @@ namespace Core.Helpers
         public static string GZipDecompressToString(byte[] data, TextEncoding encoding)
         {
             using (var zip = new GZipStream(new MemoryStream(data), CompressionMode.Decompress))
-            using (var text = new StreamReader(zip, encoding == TextEncoding.ASCII ? Encoding.ASCII : encoding == TextEncoding.Unicode ? Encoding.Unicode : Encoding.UTF8))
+            using (var text = new StreamReader(zip, Encoding.UTF8))
                 return text.ReadToEnd();
         }
     }

@@ -43,15 +43,16 @@ namespace VellevanX.Core.Helpers
         }
     }
 
+    /// <summary>The bucket that a page or handler works with.</summary>
     public class S3Helper
     {
-        public string BucketName { get; private set; }
-        public bool UseSsl { get; private set; }
+        private readonly string _bucketName;
+        private readonly bool _useSsl;
 
         public S3Helper(string bucketName, bool useSsl)
         {
-            BucketName = bucketName;
-            UseSsl = useSsl;
+            _bucketName = bucketName;
+            _useSsl = useSsl;
         }
     }
 }

@@ -5,7 +5,6 @@ namespace VellevanX.Core.Logger
 {
     public enum LoggingEvents
     {
-        General = 4097,
         WebApiReturn = 4098,
     }
 

@@ -15,6 +15,17 @@ namespace VellevanX.Core.Objects
         public float price { get; set; }
     }
 
+    internal static class OrderTax
+    {
+        /// <summary>Cancels the tax document with the tax service and records that on the row of table whose keyColumn is key.</summary>
+        internal static void Cancel(string taxDocumentCode, string table, string keyColumn, string key)
+        {
+            if (!TaxService.CancelTax(taxDocumentCode))
+                throw new ApplicationException("The tax service did not cancel " + taxDocumentCode);
+            VellevanXDataContext.GetInstance().Scalar("UPDATE \"" + table + "\" SET \"taxCancelled\" = true WHERE \"" + keyColumn + "\" = @p0", key);
+        }
+    }
+
     public interface IVellevanOrder
     {
         void GetOrder(string orderNumber);
@@ -61,10 +72,8 @@ namespace VellevanX.Core.Objects
 
         public void CancelTax()
         {
-            if (!TaxService.CancelTax(taxDocumentCode))
-                throw new ApplicationException("The tax service did not cancel " + taxDocumentCode);
+            OrderTax.Cancel(taxDocumentCode, "UserProjectStorePreOrders", "preOrderNumber", preOrderNumber);
             taxCancelled = true;
-            VellevanXDataContext.GetInstance().Scalar("UPDATE \"UserProjectStorePreOrders\" SET \"taxCancelled\" = true WHERE \"preOrderNumber\" = @p0", preOrderNumber);
         }
 
         public List<UserProjectStorePreOrder> GetOrdersInBatch(Guid batchID)
@@ -126,10 +135,8 @@ namespace VellevanX.Core.Objects
 
         public void CancelTax()
         {
-            if (!TaxService.CancelTax(taxDocumentCode))
-                throw new ApplicationException("The tax service did not cancel " + taxDocumentCode);
+            OrderTax.Cancel(taxDocumentCode, "Orders", "orderNumber", orderNumber);
             taxCancelled = true;
-            VellevanXDataContext.GetInstance().Scalar("UPDATE \"Orders\" SET \"taxCancelled\" = true WHERE \"orderNumber\" = @p0", orderNumber);
         }
     }
 
