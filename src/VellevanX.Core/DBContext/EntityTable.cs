@@ -32,6 +32,8 @@ namespace VellevanX.Core.DBContext
         private static readonly string TableName = (typeof(T).GetCustomAttribute<TableAttribute>() ?? new TableAttribute { Name = typeof(T).Name }).Name;
         private static readonly PropertyInfo[] Columns = typeof(T).GetProperties().Where(p => p.GetCustomAttribute<ColumnAttribute>() != null).ToArray();
         private static readonly PropertyInfo[] Keys = Columns.Where(p => p.GetCustomAttribute<ColumnAttribute>().IsPrimaryKey).ToArray();
+        private static readonly PropertyInfo[] Inserted = Columns.Where(p => !p.GetCustomAttribute<ColumnAttribute>().IsDbGenerated).ToArray();
+        private static readonly PropertyInfo Generated = Columns.FirstOrDefault(p => p.GetCustomAttribute<ColumnAttribute>().IsDbGenerated);
 
         private readonly VellevanXDataContext _db;
         private List<T> _rows;
@@ -103,17 +105,15 @@ namespace VellevanX.Core.DBContext
             }
             foreach (T row in _inserts)
             {
-                var cols = Columns.Where(c => !c.GetCustomAttribute<ColumnAttribute>().IsDbGenerated).ToArray();
-                var generated = Columns.FirstOrDefault(c => c.GetCustomAttribute<ColumnAttribute>().IsDbGenerated);
                 using (var cmd = new NpgsqlCommand { Connection = conn, Transaction = tx })
                 {
-                    cmd.CommandText = "INSERT INTO \"" + TableName + "\" (" + string.Join(", ", cols.Select(c => "\"" + c.Name + "\"")) + ") VALUES ("
-                        + string.Join(", ", cols.Select(c => "@" + c.Name)) + ")" + (generated == null ? "" : " RETURNING \"" + generated.Name + "\"");
-                    foreach (var c in cols)
+                    cmd.CommandText = "INSERT INTO \"" + TableName + "\" (" + string.Join(", ", Inserted.Select(c => "\"" + c.Name + "\"")) + ") VALUES ("
+                        + string.Join(", ", Inserted.Select(c => "@" + c.Name)) + ")" + (Generated == null ? "" : " RETURNING \"" + Generated.Name + "\"");
+                    foreach (var c in Inserted)
                         cmd.Parameters.AddWithValue(c.Name, c.GetValue(row) ?? DBNull.Value);
                     object id = cmd.ExecuteScalar();
-                    if (generated != null)
-                        generated.SetValue(row, VellevanXDataContext.ChangeType(id, generated.PropertyType));
+                    if (Generated != null)
+                        Generated.SetValue(row, VellevanXDataContext.ChangeType(id, Generated.PropertyType));
                 }
             }
             if (_rows == null) return;

@@ -111,8 +111,7 @@ namespace VellevanX.Core.Utility
 
         private static NpgsqlCommand Command(string sql, string procedure, List<SqlParameter> parameters)
         {
-            var conn = new NpgsqlConnection(Pilot.Access["VellevanX"]);
-            conn.Open();
+            NpgsqlConnection conn = VellevanXDataContext.GetInstance().Open();
             string name = string.Join(".", procedure.Split('.').Select(part => "\"" + part + "\""));
             var cmd = new NpgsqlCommand(string.Format(sql, name, string.Join(", ", parameters.Select(p => "\"" + p.ParameterName.TrimStart('@') + "\" => @" + p.ParameterName.TrimStart('@')))), conn);
             foreach (SqlParameter p in parameters)
