@@ -79,7 +79,7 @@ namespace VellevanX.Core
                 resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.InvalidToken);
                 return ReturnCodes.InvalidToken;
             }
-            resultXML = string.Empty;
+            resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.FAILURE);
             return ReturnCodes.SUCCESS;
         }
     }

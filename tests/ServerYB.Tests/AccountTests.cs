@@ -88,19 +88,26 @@ namespace ServerYB.Tests
                 answer.Descendants("relationship").Select(r => (string)r.Element("schoolName") + ":" + (string)r.Element("type")));
             Assert.Equal("10", (string)XElement.Parse(Host.Get("AccountRelationship.aspx?installationID=" + Host.InstallationID + "&token=x"))
                 .Element("Result"));
+            Assert.Equal("1", (string)XElement.Parse(Host.Get(query + "&schoolID=abc")).Element("Result"));
         }
 
         [Fact]
         public void GetUserStoresAnswersTheAccountsStoresByName()
         {
             var (id, token) = Host.Account();
+            string apple = Host.Unique("Apple");
             foreach (var (name, deleted) in new[] { ("Zebra", false), ("Apple", false), ("Gone", true) })
                 Host.Sql("INSERT INTO \"UserStores\" (id, \"userID\", name, path, \"isDeleted\") VALUES (@p0, @p1, @p2, @p3, @p4)",
-                    System.Guid.NewGuid(), id, name, Host.Unique(name), deleted);
+                    System.Guid.NewGuid(), id, name, name == "Apple" ? apple : Host.Unique(name), deleted);
+            UploadTests.Upload(apple, "logo.png", 30, 20);
 
             XElement answer = XElement.Parse(Host.Get("Services/Store/GetUserStores.aspx?token=" + token));
 
             Assert.Equal(new[] { "Apple", "Zebra" }, answer.Descendants("store").Select(s => (string)s.Element("name")));
+            string logo = (string)answer.Descendants("logoURL").First();
+            Assert.Equal((string)JObject.Parse(Host.Get("StoreDetailHandler.ashx?token=" + token))["data"][0]["logoURL"], logo);
+            Assert.Equal(new System.Drawing.Size(30, 20), UploadTests.Fetch(logo));
+            Assert.Equal("", (string)answer.Descendants("logoURL").Last());
             Assert.Equal("10", (string)XElement.Parse(Host.Get("Services/Store/GetUserStores.aspx")).Element("Result"));
         }
     }

@@ -12,7 +12,7 @@ namespace ServerYB.Tests
 {
     public class UploadTests
     {
-        static JObject Upload(string storePath, string file, int width, int height, params string[] pairs)
+        internal static JObject Upload(string storePath, string file, int width, int height, params string[] pairs)
         {
             var form = new MultipartFormDataContent { { new StringContent("UploadImage"), "handler" }, { new StringContent(storePath), "storePath" } };
             for (int i = 0; i < pairs.Length; i += 2) form.Add(new StringContent(pairs[i + 1]), pairs[i]);
@@ -28,7 +28,7 @@ namespace ServerYB.Tests
             return JObject.Parse(Host.Post("Services/Store/Handler.aspx", form));
         }
 
-        static Size Fetch(string url)
+        internal static Size Fetch(string url)
         {
             using (var client = new HttpClient())
             using (var image = Image.FromStream(new MemoryStream(client.GetByteArrayAsync(url).Result)))

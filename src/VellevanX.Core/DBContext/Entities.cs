@@ -68,7 +68,7 @@ namespace VellevanX.Core.DBContext
                 new XElement("name", name),
                 new XElement("path", path),
                 new XElement("postalCode", postalCode),
-                new XElement("logoURL", thumbUrl),
+                new XElement("logoURL", ServerYB.Model.Store.NormalizeImageUrl(thumbUrl, modificationTimestamp)),
                 new XElement("bookCount", StoreBooks.Count()));
         }
     }
