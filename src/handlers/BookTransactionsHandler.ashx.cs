@@ -29,8 +29,8 @@ namespace ServerYB.Handlers {
 						using (var db = VellevanXDataContext.GetInstance()) {
 							ISingleResult<GetBookTransactionsResult> assets;
 							var store = db.UserStores.FirstOrDefault(us => us.userID == userID && us.pathLowerCase == storePath.ToLower());
-							var bookStore = db.UserProjectStores.FirstOrDefault(ups => ups.storeID == store.id && ups.pathLowerCase == bookPath.ToLower());
-							var book = db.UserProjects.FirstOrDefault(up => up.pk == bookStore.projectPK);
+							var bookStore = store == null ? null : db.UserProjectStores.FirstOrDefault(ups => ups.storeID == store.id && ups.pathLowerCase == bookPath.ToLower());
+							var book = bookStore == null ? null : db.UserProjects.FirstOrDefault(up => up.pk == bookStore.projectPK);
 							if (book != null) {
 								assets = db.GetBookTransactions(book.pk);									
 								result = Newtonsoft.Json.JsonConvert.SerializeObject(assets);								
@@ -46,7 +46,7 @@ namespace ServerYB.Handlers {
 				}
 			} catch (Exception ex) {
 				Logger.SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", ex, (int)LoggingEvents.WebApiReturn, 0);
-				result = "[{error: '" + ex.Message + "'}]";
+				result = JsonConvert.SerializeObject(new[] { new { error = ex.Message } });
 			}
 			response.json 		= result;
 		}

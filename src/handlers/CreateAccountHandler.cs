@@ -25,7 +25,9 @@ namespace ServerYB.Handlers
             Account account = new Account();
             DALAccount dal = new DALAccount();
 
-            int.TryParse(parameter["emailSignup"], out emailSignup);
+            int parsedSignup;
+            if (int.TryParse(parameter["emailSignup"], out parsedSignup))
+                emailSignup = parsedSignup;
 
             if (IsValidEmail(email, account) && IsValidPassword(password))
             {

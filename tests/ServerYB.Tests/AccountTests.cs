@@ -26,6 +26,7 @@ namespace ServerYB.Tests
             string email = Host.Unique("Ann") + "@Example.org";
             Create(email, "secret12");
             Assert.Equal(false, Host.Sql("SELECT \"emailSignup\" FROM \"Accounts\" WHERE \"emailAddress\" = @p0", email));
+            Assert.Equal(true, Host.Sql("SELECT \"emailSignup\" FROM \"Accounts\" WHERE id = @p0", Host.Account().id));
             Assert.NotEqual("secret12", Host.Sql("SELECT \"passwordHash\" FROM \"Accounts\" WHERE \"emailAddress\" = @p0", email));
 
             JObject login = LogIn(email.ToLower(), "secret12");
@@ -70,6 +71,7 @@ namespace ServerYB.Tests
         {
             Assert.Equal(20, (int)JObject.Parse(Host.Get("DeleteStoreHandler.ashx?storePath=x"))["returnCode"]);
             Assert.Equal(20, (int)JObject.Parse(Host.Get("DeleteStoreHandler.ashx?storePath=x&token=abc"))["returnCode"]);
+            Assert.Equal(20, (int)JObject.Parse(Host.Get("RemoveBookHandler.ashx?storePath=x&bookID=1"))["returnCode"]);
         }
 
         [Fact]

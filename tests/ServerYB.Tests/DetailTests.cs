@@ -27,6 +27,7 @@ namespace ServerYB.Tests
 
             JObject none = JObject.Parse(Host.Get("StoreDetailHandler.ashx?includeBooks=true&path=" + Host.Unique("x")));
             Assert.Empty((JArray)none["data"]["common"]);
+            Assert.Empty((JArray)JObject.Parse(Host.Get("StoreDetailHandler.ashx?includeBooks=true&userID=" + user))["data"]["common"]);
 
             JObject stores = JObject.Parse(Host.Get("StoreDetailHandler.ashx?token=" + token));
             Assert.Equal(new[] { empty, store }, stores["data"].Select(s => (Guid)s["id"]));
@@ -37,7 +38,7 @@ namespace ServerYB.Tests
         [InlineData("bookPath=ALPHA&storePath={path}")]
         [InlineData("storeID={store}")]
         [InlineData("storePath={path}")]
-        [InlineData("userID={user}")]
+        [InlineData("token={token}")]
         public void BookDetailMatchesEachWayOfNamingBooks(string query)
         {
             var (user, token) = Host.Account();
@@ -49,7 +50,7 @@ namespace ServerYB.Tests
             bool one = query.StartsWith("book");
 
             JObject answer = JObject.Parse(Host.Get("BookDetailHandler.ashx?" + query.Replace("{a}", a.ToString())
-                .Replace("{path}", path.ToUpper()).Replace("{store}", store.ToString()).Replace("{user}", user)));
+                .Replace("{path}", path.ToUpper()).Replace("{store}", store.ToString()).Replace("{token}", token)));
 
             Assert.Equal(one ? new[] { a } : new[] { a, b }, answer["data"]["common"].Select(x => (long)x["id"]).OrderBy(x => x));
         }
@@ -84,6 +85,9 @@ namespace ServerYB.Tests
             Assert.False(free("path=" + path.ToUpper()));
             Assert.False(free("path=Store"));
             Assert.True(free("path=" + gone));
+            string json = Host.Get("PathAvailableHandler.ashx?path=" + gone);
+            Assert.Equal("cb(" + json + ");", Host.Get("PathAvailableHandler.ashx?callback=cb&path=" + gone));
+            Assert.Equal(json, Host.Get("PathAvailableHandler.ashx?callback=cb%20x&path=" + gone));
             Assert.True(free("path=" + Host.Unique("new")));
             Assert.False(free("path=ALPHA&storeID=" + store + "&pk=0"));
             Assert.True(free("path=alpha&storeID=" + store + "&pk=" + a));

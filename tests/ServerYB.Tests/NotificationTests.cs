@@ -19,7 +19,7 @@ namespace ServerYB.Tests
 
         static bool Notify(long pk)
         {
-            return (bool)JObject.Parse(Host.Get("Services/ThirdParty/UploadNotification.aspx?name=Kim&email=kim@example.org&id=" + pk))["success"];
+            return (bool)JObject.Parse(Host.Get("Services/ThirdParty/UploadNotification.aspx?name=Kim%20%26%20Co&email=kim@example.org&id=" + pk))["success"];
         }
 
         static string Queued(long pk)
@@ -35,8 +35,8 @@ namespace ServerYB.Tests
             string title = (string)Host.Sql("SELECT \"projectTitle\" FROM \"UserProjects\" WHERE pk = @p0", pk);
 
             Assert.True(Notify(pk));
-            Assert.Equal(string.Join(";", new[] { "Pat", "Quinn", "Rae" }.Select(n => n + "@example.org|Kim added photos to " + title
-                + "|Hi " + n + pk + ", Kim added photos to " + title + ": http://127.0.0.1:8080/review/" + pk)), Queued(pk));
+            Assert.Equal(string.Join(";", new[] { "Pat", "Quinn", "Rae" }.Select(n => n + "@example.org|Kim & Co added photos to " + title
+                + "|Hi " + n + pk + ", Kim &amp; Co added photos to " + title + ": http://127.0.0.1:8080/review/" + pk)), Queued(pk));
         }
 
         [Fact]

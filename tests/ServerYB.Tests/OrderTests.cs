@@ -33,7 +33,7 @@ namespace ServerYB.Tests
         static string[] Approve(params (string order, double amount)[] refunds)
         {
             var pks = refunds.Select(r => Host.Sql("INSERT INTO \"Refunds\" (\"orderNumber\", amount) VALUES (@p0, @p1) RETURNING \"refundPK\"", r.order, r.amount).ToString()).ToList();
-            JObject answer = JObject.Parse(Host.Get("ApproveRefundHandler.ashx?refundPKs=" + string.Join(",", pks)));
+            JObject answer = JObject.Parse(Host.Get("ApproveRefundHandler.ashx?refundPKs=" + string.Join(", ", pks)));
             return JArray.Parse((string)answer["message"]).Select(r => (string)r["result"]).ToArray();
         }
 
@@ -85,6 +85,22 @@ namespace ServerYB.Tests
 
             Assert.Equal(new[] { "Refund request for order " + order + " accepted, refund issued successfully." }, Approve((order, 15)));
             Assert.Equal("A Approved: Verisign payflow refund of TX1 for 15.00", Status(order));
+        }
+
+        [Fact]
+        public void ApproveRefundSaysTheRefundWasIssuedWhenItsAcceptanceCannotBeSaved()
+        {
+            string order = Order(Host.Book(Host.Account().id, "Book"), "payflow", "CC:TX7");
+            Host.Sql("CREATE OR REPLACE FUNCTION \"RaiseDiskFull\"() RETURNS trigger AS $$ BEGIN RAISE EXCEPTION 'disk full'; END $$ LANGUAGE plpgsql");
+            Host.Sql("CREATE TRIGGER \"fail" + order + "\" BEFORE UPDATE ON \"Refunds\" FOR EACH ROW WHEN (NEW.status = 'A' AND NEW.\"orderNumber\" = '" + order + "') EXECUTE FUNCTION \"RaiseDiskFull\"()");
+            try
+            {
+                Assert.EndsWith("disk full - The refund for order " + order + " has been issued, but could not be marked as accepted", Approve((order, 15)).Single());
+            }
+            finally
+            {
+                Host.Sql("DROP TRIGGER \"fail" + order + "\" ON \"Refunds\"");
+            }
         }
 
         [Fact]

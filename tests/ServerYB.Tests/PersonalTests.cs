@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net.Http;
 using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
@@ -41,7 +42,10 @@ namespace ServerYB.Tests
             long id = (long)first.Element("id");
             Assert.Equal(user, Host.Sql("SELECT \"userID\" FROM \"UserProjects\" WHERE pk = @p0 AND \"parentProjectPK\" = @p1", id, book));
             Assert.Equal("Sports & Clubs", (string)first.Element("publishedUserProject").Element("sections").Element("section").Attribute("title"));
-            Assert.Equal(id, (long)Pages(token, book, store, true).Element("id"));
+            UpdateTests.Update(token, id, 0, UpdateTests.AddBand);
+            XElement again = Pages(token, book, store, true);
+            Assert.Equal(id, (long)again.Element("id"));
+            Assert.Equal(new[] { "s1", "s9" }, again.Element("publishedUserProject").Element("sections").Elements().Select(s => (string)s.Attribute("id")));
 
             Assert.Equal("1", (string)Pages(token, book + 1000000, store).Element("Result"));
             var (_, closed, closedBook) = StoreBook(false);

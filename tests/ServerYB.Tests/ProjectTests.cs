@@ -11,9 +11,10 @@ namespace ServerYB.Tests
         public void ProjectDataAnswersTheNameAsXmlOrJson()
         {
             long pk = Host.Book(Host.Account().id, "Seniors");
+            Host.Sql("UPDATE \"UserProjects\" SET \"projectXML\" = replace(\"projectXML\", 'Seniors', 'Seniors &amp; &lt;Band&gt;') WHERE pk = @p0", pk);
 
-            Assert.Equal("Seniors", (string)XElement.Parse(Host.Get("Services/ProjectData.aspx?ID=" + pk)).Element("name"));
-            Assert.Equal("Seniors", (string)JObject.Parse(Host.Get("Services/ProjectData.aspx?format=json&ID=" + pk))["name"]);
+            Assert.Equal("Seniors & <Band>", (string)XElement.Parse(Host.Get("Services/ProjectData.aspx?ID=" + pk)).Element("name"));
+            Assert.Equal("Seniors & <Band>", (string)JObject.Parse(Host.Get("Services/ProjectData.aspx?format=json&ID=" + pk))["name"]);
             Assert.Equal("false", (string)XElement.Parse(Host.Get("Services/ProjectData.aspx?ID=0")).Element("success"));
             Assert.False((bool)JObject.Parse(Host.Get("Services/ProjectData.aspx?format=json&ID=0"))["success"]);
         }
@@ -23,7 +24,7 @@ namespace ServerYB.Tests
         {
             long pk = Host.Book(Host.Account().id, "Seniors");
 
-            Assert.Contains("<sections><section>Sports & Clubs</section><section>Portraits</section></sections>", Host.Get("Services/Sections.aspx?ID=" + pk));
+            Assert.Equal(new[] { "Sports & Clubs", "Portraits" }, XElement.Parse(Host.Get("Services/Sections.aspx?ID=" + pk)).Element("sections").Elements().Select(s => (string)s));
             Assert.Equal(new[] { "Sports &amp; Clubs" }, JObject.Parse(Host.Get("Services/Sections.aspx?format=json&ID=" + pk))["sections"].Select(s => (string)s));
         }
 
@@ -39,6 +40,7 @@ namespace ServerYB.Tests
             Assert.Equal("0", (string)answer.Element("Result"));
             Assert.Equal(new[] { "40", "25.5", "0" }, new[] { "hardCover", "softCover", "eBook" }.Select(e => (string)answer.Element("pricing").Element(e)));
             Assert.Equal("10", (string)XElement.Parse(Host.Get(query + "x")).Element("Result"));
+            Assert.Null(XElement.Parse(Host.Get(query + Host.Account().token)).Element("pricing"));
         }
     }
 }

@@ -34,6 +34,7 @@ namespace ServerYB.Tests
             Assert.Equal(a + ":a," + b + ":b", Books(id));
 
             Assert.Equal(id, (Guid)Post("SaveStoreHandler.ashx", token, "id", id.ToString(), "name", "Renamed", "path", path, "books", b + "," + c, "bookPaths", "bee,c")["data"]);
+            Assert.Equal("Store could not be found", (string)Post("SaveStoreHandler.ashx", Host.Account().token, "id", id.ToString(), "name", "Taken", "path", path)["message"]);
             Assert.Equal("Renamed", Host.Sql("SELECT name FROM \"UserStores\" WHERE id = @p0", id));
             Assert.Equal(b + ":bee," + c + ":c", Books(id));
 
@@ -64,6 +65,7 @@ namespace ServerYB.Tests
             long a = Host.Book(user, "A", store);
             string[] book = { "id", a.ToString(), "storePath", path, "canOrder", "true", "orderType", "2" };
 
+            Assert.Equal("Book could not be found", (string)Post("SaveBookHandler.ashx", Host.Account().token, book)["message"]);
             Assert.Equal("Cannot enable immediate ordering on books with unlocked sections", (string)Post("SaveBookHandler.ashx", token, book)["message"]);
 
             Host.Sql("UPDATE \"UserProjects\" SET flags = 1 WHERE pk = @p0", a);
@@ -83,6 +85,7 @@ namespace ServerYB.Tests
             Guid store = Host.Store(user, "Store", path);
             long a = Host.Book(user, "A", store), b = Host.Book(user, "B", store);
 
+            Assert.Equal("Book " + b + " in " + path + " could not be found", (string)Post("RemoveBookHandler.ashx", Host.Account().token, "storePath", path, "bookID", b.ToString())["message"]);
             Assert.True((bool)Post("RemoveBookHandler.ashx", token, "storePath", path, "bookID", a.ToString())["data"]);
             Assert.Equal(b + ":b", Books(store));
             JObject unknown = Post("RemoveBookHandler.ashx", token, "storePath", path, "bookID", a.ToString());

@@ -11,9 +11,9 @@ namespace ServerYB.Tests
     public class UpdateTests
     {
         const string Rename = "<changeList><change action=\"set\"><name>Renamed</name></change></changeList>";
-        const string AddBand = "<changeList><change action=\"add\"><section type=\"2\" id=\"s9\" title=\"Band\"/></change><change action=\"remove\"><section id=\"s2\"/></change></changeList>";
+        internal const string AddBand = "<changeList><change action=\"add\"><section type=\"2\" id=\"s9\" title=\"Band\"/></change><change action=\"remove\"><section id=\"s2\"/></change></changeList>";
 
-        static XElement Update(string token, long pk, long last, string changes, bool gzip = false)
+        internal static XElement Update(string token, long pk, long? last, string changes, bool gzip = false)
         {
             byte[] body = Encoding.UTF8.GetBytes(changes);
             if (gzip)
@@ -24,7 +24,7 @@ namespace ServerYB.Tests
             }
             var form = new MultipartFormDataContent { { new ByteArrayContent(body), "changeRequestXML", "changes.xml" } };
             var request = new HttpRequestMessage(HttpMethod.Post, Host.Url + "UserProjectUpdate.aspx?xmlVersion=4&installationID=" + Host.InstallationID
-                + "&token=" + token + "&projectID=" + pk + "&lastUpdateReceived=" + last) { Content = form };
+                + "&token=" + token + "&projectID=" + pk + (last == null ? "" : "&lastUpdateReceived=" + last)) { Content = form };
             if (gzip) form.Headers.Add("Content-Encoding", "gzip");
             using (var client = new HttpClient())
                 return XElement.Parse(client.SendAsync(request).Result.Content.ReadAsStringAsync().Result);
@@ -41,7 +41,7 @@ namespace ServerYB.Tests
             var (user, token) = Host.Account();
             long pk = Host.Book(user, "Seniors");
 
-            Assert.Equal("0:1Renamed", Versions(Update(token, pk, 0, Rename)));
+            Assert.Equal("0:1Renamed", Versions(Update(token, pk, null, Rename)));
             Assert.Equal("0:2s9,3s2", Versions(Update(token, pk, 1, AddBand, true)));
             Assert.Equal(3L, Host.Sql("SELECT version FROM \"UserProjects\" WHERE pk = @p0", pk));
         }
@@ -54,11 +54,12 @@ namespace ServerYB.Tests
             Update(token, pk, 0, Rename);
             Update(token, pk, 1, AddBand);
 
-            XElement seen = XElement.Parse(Host.Get("UserProjectChanges.aspx?installationID=" + Host.InstallationID + "&token=" + token + "&projectID=" + pk + "&lastUpdateReceived=1"));
-            Assert.Equal("0:2s9,3s2", Versions(seen));
+            string changes = "UserProjectChanges.aspx?installationID=" + Host.InstallationID + "&token=" + token + "&projectID=" + pk;
+            Assert.Equal("0:2s9,3s2", Versions(XElement.Parse(Host.Get(changes + "&lastUpdateReceived=1"))));
+            Assert.Equal("0:1Renamed,2s9,3s2", Versions(XElement.Parse(Host.Get(changes))));
             Assert.Equal("10", (string)XElement.Parse(Host.Get("UserProjectChanges.aspx?installationID=" + Host.InstallationID + "&token=x&lastUpdateReceived=0&projectID=" + pk)).Element("Result"));
             Assert.Contains("<name>Renamed</name>", Host.Get("Services/ProjectData.aspx?ID=" + pk));
-            Assert.Contains("<sections><section>Sports & Clubs</section><section>Band</section></sections>", Host.Get("Services/Sections.aspx?ID=" + pk));
+            Assert.Contains("<sections><section>Sports &amp; Clubs</section><section>Band</section></sections>", Host.Get("Services/Sections.aspx?ID=" + pk));
         }
 
         [Fact]

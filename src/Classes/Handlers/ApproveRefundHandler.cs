@@ -44,9 +44,10 @@ namespace ServerYB.Handlers
                         string orderNumber = string.Empty;
                         int refundPK = 0;
                         string id, verisignAuth = "";
+                        bool refundIssued = false;
                         try
                         {
-                            var item = items.Where(x => x.refundPK.ToString() == refund).FirstOrDefault();
+                            var item = items.Where(x => x.refundPK.ToString() == refund.Trim()).FirstOrDefault();
                             if (item != null)
                             {
                                 orderNumber = item.orderNumber;
@@ -128,6 +129,7 @@ namespace ServerYB.Handlers
                                         {
                                             throw new Exception("Bad payment response message from original order.");
                                         }
+                                        refundIssued = true;
                                     }
                                     SetRefundStatus(refundPK, 'A', verisignAuth);
                                     if (string.IsNullOrEmpty(result))
@@ -144,9 +146,10 @@ namespace ServerYB.Handlers
                         }
                         catch (Exception ex)
                         {
-                            if (refundPK > 0)
+                            if (refundPK > 0 && !refundIssued)
                                 SetRefundStatus(refundPK, 'P', verisignAuth);
-                            result = $"{ex.Message} - No refund has been issued for {(!string.IsNullOrEmpty(orderNumber) ? orderNumber : refund)}";
+                            result = refundIssued ? $"{ex.Message} - The refund for order {orderNumber} has been issued, but could not be marked as accepted"
+                                : $"{ex.Message} - No refund has been issued for {(!string.IsNullOrEmpty(orderNumber) ? orderNumber : refund)}";
                         }
                         Dictionary<string, object> theObj = new Dictionary<string, object>()
                         {

@@ -89,6 +89,7 @@ namespace ServerYB.Handlers
                 });
 
                 convertPreOrderBackgroundTask.Start();
+                convertPreOrderBackgroundTask.ContinueWith(t => LogException(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
             }
         }
 

@@ -8,6 +8,11 @@ namespace ServerYB.Handlers
 {
     public class RemoveBookHandler : HandlerBase<Boolean>
     {
+        public RemoveBookHandler()
+        {
+            tokenRequired = true;
+        }
+
         protected override void UpdateResponse(System.Web.HttpContext context)
         {
             string storePath = parameter["storePath"];
@@ -19,7 +24,7 @@ namespace ServerYB.Handlers
 			UserProjectStore book = null;
 		    if (storePath != null && int.TryParse(parameter["bookID"], out bookID))
 		    {
-				book = db.UserProjectStores.FirstOrDefault(m => m.Store.pathLowerCase == storePath.ToLower() && m.projectPK == bookID);
+				book = db.UserProjectStores.FirstOrDefault(m => m.Store.pathLowerCase == storePath.ToLower() && m.Store.userID == userID && m.projectPK == bookID);
 			}
 			
 			if (book != null)

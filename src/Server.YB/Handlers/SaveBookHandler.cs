@@ -25,7 +25,7 @@ namespace ServerYB.Handlers
             UserProjectStore book = null;
             if (storePath != null && int.TryParse(parameter["id"], out bookID))
             {
-                book = db.UserProjectStores.FirstOrDefault(m => m.Store.pathLowerCase == storePath.ToLower() && m.projectPK == bookID);
+                book = db.UserProjectStores.FirstOrDefault(m => m.Store.pathLowerCase == storePath.ToLower() && m.Store.userID == userID && m.projectPK == bookID);
             }
 
             if (book != null)

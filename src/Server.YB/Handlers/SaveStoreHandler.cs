@@ -24,11 +24,15 @@ namespace ServerYB.Handlers
             {
                 using (VellevanXDataContext db = VellevanXDataContext.GetInstance())
                 {
-                    store = db.UserStores.FirstOrDefault(m => m.id.Equals(id));
+                    store = db.UserStores.FirstOrDefault(m => m.id.Equals(id) && m.userID == userID);
                     
                     if (store != null)
                     {
                         id = UpdateStore(store, db);
+                    }
+                    else
+                    {
+                        throw new Exception("Store could not be found");
                     }
                 }
             }

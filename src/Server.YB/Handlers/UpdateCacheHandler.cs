@@ -26,7 +26,7 @@ namespace ServerYB.Handlers
 
                 if (long.TryParse(parameter["bookID"], out bookID))
                 {
-                    Global.Cache.Invalidate(storeID, 0);
+                    Global.Cache.Invalidate(Guid.Empty, bookID);
                     response.data = true;
                 }
 

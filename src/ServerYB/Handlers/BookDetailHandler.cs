@@ -1,6 +1,7 @@
 using VellevanX.Core.DBContext;
 using ServerYB.Model;
 using System.Linq;
+using System.Collections.Specialized;
 using System.Web;
 
 namespace ServerYB.Handlers
@@ -48,7 +49,7 @@ namespace ServerYB.Handlers
             else if (userID != null)
             {
                 matchTo = MatchTo.User;
-                basicKey = new CacheKey(CacheBasis.User, parameter.Spawn("userID"));
+                basicKey = new CacheKey(CacheBasis.User, new NameValueCollection { { "userID", userID } });
             }
 
             using (VellevanXDataContext db = VellevanXDataContext.GetInstance())
@@ -102,6 +103,7 @@ namespace ServerYB.Handlers
         {
             string js = null;
             CacheKey key = basicKey.For(CacheSegment.Personal);
+            if (matchTo != MatchTo.User) key.Parameters.Add("userID", userID);
             if (!Global.UseCache || !Global.Cache.Contains(key, out js))
             {
                 js = PersonalQuery(matchTo, db).ToJSON(key);
@@ -117,6 +119,7 @@ namespace ServerYB.Handlers
             string js = null;
 
             CacheKey key = basicKey.For(CacheSegment.Management);
+            if (matchTo != MatchTo.User) key.Parameters.Add("userID", userID);
             if (!Global.UseCache || !Global.Cache.Contains(key, out js))
             {
                 bool isStoreManager = db.StoreDetails.Any(x => x.ownerID == userID);

@@ -76,7 +76,7 @@ namespace ServerYB.Handlers
             context.Response.ContentType = ((context.Request.Browser.Browser == "IE") && (context.Request.Browser.MajorVersion < 10)) ? "text/html" : "application/json";
             context.Response.Cache.SetLastModified(DateTime.Now);
 
-            if (!string.IsNullOrEmpty(callback))
+            if (!string.IsNullOrEmpty(callback) && System.Text.RegularExpressions.Regex.IsMatch(callback, @"^[\w$.]+$"))
             {
                 context.Response.Write(callback);
                 context.Response.Write("(");
@@ -105,10 +105,6 @@ namespace ServerYB.Handlers
                     userID = accountToken.token.accountID;
                 }
                 tokenSent = true;
-            }
-            else
-            {
-                userID = parameter["userID"];
             }
 
             if (tokenRequired && !tokenValid)
@@ -302,6 +298,9 @@ namespace ServerYB.Handlers
                 }
             }
             if (System.IO.File.Exists(path)) System.IO.File.Delete(path);
+
+            if (!success)
+                throw new Exception("The image could not be stored");
 
             return s3Path;
         }

@@ -1,6 +1,7 @@
 using VellevanX.Core.DBContext;
 using ServerYB.Model;
 using System.Linq;
+using System.Collections.Specialized;
 using System.Web;
 
 namespace ServerYB.Handlers
@@ -17,7 +18,7 @@ namespace ServerYB.Handlers
             bool empty = false;
 
             basicKey.Parameters.Add(path == null ?
-                parameter.Spawn("userID") :
+                new NameValueCollection { { "userID", userID } } :
                 parameter.Spawn("path")
             );
 
@@ -63,6 +64,7 @@ namespace ServerYB.Handlers
                     else response.cacheHits++;
 
                     key = basicKey.For(CacheSegment.Management);
+                    if (path != null) key.Parameters.Add("userID", userID);
                     if (empty) management = "[]";
                     else if (!Global.UseCache || !Global.Cache.Contains(key, out management))
                     {
@@ -79,7 +81,7 @@ namespace ServerYB.Handlers
                     else response.cacheHits++;
 
                     key = basicKey.For(CacheSegment.Personal);
-                    if (path != null) key.Parameters.Add(parameter.Spawn("userID"));
+                    if (path != null) key.Parameters.Add("userID", userID);
                     if (empty) personal = "[]";
                     else if (!Global.UseCache || !Global.Cache.Contains(key, out personal))
                     {

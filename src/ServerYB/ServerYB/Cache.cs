@@ -27,6 +27,7 @@ namespace ServerYB {
         }
         internal bool Contains(CacheKey key, out string value) {
             value = null;
+            lock (_lock)
             foreach (var item in _items) {
                 if (!item.Expired && item.Key.Equals(key)) {
                     value = item.Data;
@@ -38,11 +39,11 @@ namespace ServerYB {
 
         public Cache Invalidate(Guid storeID, long bookID = 0) {
             CacheItem c = null;
+            lock (_lock)
             for (var i = 0; i < _items.Count; i++) {
                 c = _items[i];
 
-                lock (_lock)
-                    c.Expired = c.Key.Matches(storeID) || c.Key.Matches(bookID);
+                c.Expired |= c.Key.Matches(storeID) || c.Key.Matches(bookID);
             }
             lock (_lock)
                 _items.RemoveAll(i => i.Expired);
@@ -50,11 +51,11 @@ namespace ServerYB {
         }
         public Cache Invalidate(string userID) {
             CacheItem c = null;
+            lock (_lock)
             for (var i = 0; i < _items.Count; i++) {
                 c = _items[i];
 
-                lock (_lock)
-                    c.Expired = c.Key.Matches(userID);
+                c.Expired |= c.Key.Matches(userID);
             }
             lock (_lock)
                 _items.RemoveAll(i => i.Expired);
@@ -63,14 +64,17 @@ namespace ServerYB {
         public void Prune() {
             bool? current;
             CacheItem c = null;
+            CacheItem[] items;
             while (true) {
                 current = default(bool?);
                 Thread.Sleep(TimeSpan.FromSeconds(20));
-                for (var i = 0; i < _items.Count; i++) {
-                    c = _items[i];
+                lock (_lock)
+                    items = _items.ToArray();
+                for (var i = 0; i < items.Length; i++) {
+                    c = items[i];
                     try {
                         current = IsCurrent(c.Key);
-                        c.Expired = !current.HasValue || !current.Value;
+                        c.Expired |= !current.HasValue || !current.Value;
                     }
                     catch (Exception e) {
                         Logger.SystemEventLog.WriteException("Yearbook Server, Version 0.1.0", e);

@@ -62,10 +62,6 @@ namespace ServerYB {
                         doc = makeResponse(defaultError,
                             new XElement("error",
                                 new XElement("message", "Server Error")));
-                        doc = makeResponse(defaultError,
-                            new XElement("error",
-                                new XElement("message", ex.Message),
-                                new XElement("stack", ex.StackTrace)));
                     }
                 }
                 Response.Clear();

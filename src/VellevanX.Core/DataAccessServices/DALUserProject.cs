@@ -36,12 +36,12 @@ namespace VellevanX.Core.DataAccessServices
             return project.sections == null || project.sections.section == null ? new t_section[0] : project.sections.section;
         }
 
-        /// <summary>The prices of the book in the store that sells it, or null where no store does.</summary>
-        public pricing GetUserProjectStorePricing(long projectID)
+        /// <summary>The prices of the account's book in the store that sells it, or null where no store does.</summary>
+        public pricing GetUserProjectStorePricing(long projectID, string accountID)
         {
             using (var db = VellevanXDataContext.GetInstance())
             {
-                UserProjectStore book = db.UserProjectStores.Where(b => b.projectPK == projectID).OrderBy(b => b.creationTimestamp).FirstOrDefault();
+                UserProjectStore book = db.UserProjectStores.Where(b => b.projectPK == projectID && b.UserProject.userID == accountID).OrderBy(b => b.creationTimestamp).FirstOrDefault();
                 if (book == null)
                     return null;
                 return new pricing
@@ -91,7 +91,7 @@ namespace VellevanX.Core.DataAccessServices
                     db.SubmitChanges();
                 }
                 id = personal.pk;
-                Project xml = parent.projectXML == null ? new Project() : XMLValidator.FromXML<Project>(parent.projectXML);
+                Project xml = personal.projectXML == null ? new Project() : XMLValidator.FromXML<Project>(personal.projectXML);
                 return new PublishedUserProject { id = personal.pk, parentID = parent.pk, name = personal.projectTitle, sections = xml.sections };
             }
         }

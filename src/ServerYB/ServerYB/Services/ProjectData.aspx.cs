@@ -39,7 +39,7 @@ namespace ServerYB.Services
 					}
 					else {
 						string xml = "<ServiceResult><success>true</success><name>";
-						xml += pr.name;
+						xml += HttpUtility.HtmlEncode(pr.name);
 						xml += "</name></ServiceResult>";
 
 						Response.Clear();

@@ -48,7 +48,7 @@ namespace ServerYB.Services
 					} else {
 						string xml = "<ServiceResult><success>true</success><sections>";
 						foreach (t_section s in _sections) {
-							xml += string.Format("<section>{0}</section>", s.title);
+							xml += string.Format("<section>{0}</section>", HttpUtility.HtmlEncode(s.title));
 						}
 						xml += "</sections></ServiceResult>";
 

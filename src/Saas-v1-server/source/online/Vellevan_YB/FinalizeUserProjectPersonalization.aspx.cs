@@ -78,6 +78,7 @@ public partial class FinalizeUserProjectPersonalization : System.Web.UI.Page
             }
             catch { }
         	
+            resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.FAILURE);
             return false;
         }
     }

@@ -55,7 +55,8 @@ public partial class GetPersonalizedPages : System.Web.UI.Page
                         "GetPersonalizedPages.Page_Load: invalid post format: <" + Request.RawUrl + ">",
                         System.Diagnostics.EventLogEntryType.Warning);
 
-                    resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.FAILURE);
+                    if (resultXML == String.Empty)
+                        resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.FAILURE);
                 }
                 catch { }
 

@@ -63,7 +63,8 @@ public partial class UserProjectChanges : System.Web.UI.Page
             String versionID = string.Empty;
             sContent = ProcessChangesRequest(ref _projectID, ref versionID, out rc);
 
-            monitoring.ProjectChangesSuccessCall();
+            if (rc == ReturnCodes.SUCCESS)
+                monitoring.ProjectChangesSuccessCall();
             QueryPerformanceCounter(ref timerEnd);
             monitoring.ProjectChangesResponseTime(timerEnd - timerStart);
             resultXML = ReturnCodesHelper.BuildResultXML(rc, sContent);
@@ -74,6 +75,7 @@ public partial class UserProjectChanges : System.Web.UI.Page
             try
             {
                 resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.FAILURE);
+                SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", Request.Url.PathAndQuery, ex);
             }
             catch { }
         }
@@ -168,7 +170,7 @@ public partial class UserProjectChanges : System.Web.UI.Page
             {
                 this._lastUpdateReceived = long.Parse(Request.Params["lastUpdateReceived"]);
             }
-            catch (FormatException formatexc)
+            catch (Exception formatexc)
             {
                 this._lastUpdateReceived = 0;
             }
@@ -189,6 +191,7 @@ public partial class UserProjectChanges : System.Web.UI.Page
                 catch { }
             }
 
+            resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.FAILURE);
             return false;
         }
     }

@@ -44,7 +44,7 @@ public partial class UserProjectStorePricing : System.Web.UI.Page
                 return;
             }
             DALUserProject userProject = new DALUserProject();
-            VellevanX.Core.Schemas.UserProject.pricing pricingData = userProject.GetUserProjectStorePricing(_projectID);
+            VellevanX.Core.Schemas.UserProject.pricing pricingData = userProject.GetUserProjectStorePricing(_projectID, accountTokenUnEncrypted.token.accountID);
 
             string priceQuote = string.Empty;
 
@@ -106,6 +106,7 @@ public partial class UserProjectStorePricing : System.Web.UI.Page
             }
             catch { }
 
+            resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.FAILURE);
             return false;
         }
     }

@@ -72,7 +72,8 @@ public partial class UserProjectUpdate : System.Web.UI.Page
 
             String res = this.ProcessUpdateRequest(sContent, sb.ToString(), ref _projectID, out versionID, out rc);
 
-            monitoring.ProjectUpdateSuccessCall();
+            if (rc == ReturnCodes.SUCCESS)
+                monitoring.ProjectUpdateSuccessCall();
             QueryPerformanceCounter(ref timerEnd);
             monitoring.ProjectUpdateResponseTime(timerEnd - timerStart);
             resultXML = ReturnCodesHelper.BuildResultXML(rc, res);
@@ -82,6 +83,7 @@ public partial class UserProjectUpdate : System.Web.UI.Page
             try
             {
                 resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.FAILURE);
+                SystemEventLog.WriteException("Vellevan Server, Version 0.1.0", Request.Url.PathAndQuery, ex);
         	}
         	catch { }
    		}
@@ -215,7 +217,7 @@ public partial class UserProjectUpdate : System.Web.UI.Page
             {
                 this._lastUpdateReceived = long.Parse(Request.Params["lastUpdateReceived"]);
             }
-            catch (FormatException formatexc)
+            catch (Exception formatexc)
             {
                 this._lastUpdateReceived = 0;
             }
@@ -233,6 +235,7 @@ public partial class UserProjectUpdate : System.Web.UI.Page
             }
             catch { }
 
+            resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.FAILURE);
             return false;
         }
     }

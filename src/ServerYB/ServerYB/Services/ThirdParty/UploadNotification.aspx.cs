@@ -59,8 +59,8 @@ namespace ServerYB.Services.ThirdParty
                         string subject = contributorName + " added photos to " + bookPlan.projectTitle;
                         StringBuilder sb = new StringBuilder(emailTemplate.bodyText);
                         sb.Replace("@@recipientName@@", rep.firstName);
-                        sb.Replace("@@contibutorName@@", contributorName);
-                        sb.Replace("@@BookTitle@@", bookPlan.projectTitle);
+                        sb.Replace("@@contibutorName@@", HttpUtility.HtmlEncode(contributorName));
+                        sb.Replace("@@BookTitle@@", HttpUtility.HtmlEncode(bookPlan.projectTitle));
                         sb.Replace("@@reviewLink@@", url);
                         UserEmail email = new UserEmail();
                         email.bodyText = sb.ToString();
