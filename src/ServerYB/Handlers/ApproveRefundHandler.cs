@@ -185,7 +185,7 @@ namespace ServerYB.Handlers
                 while (reader.Read())
                 {
                     short status = (short)reader["orderStatus"];
-                    if (status != 210) // 210 == vellevan.orders.cancelOrder     
+                    if (status != (short)Model.OrderStatus.cancel)
                         return true;
                 }
                 reader.Close();

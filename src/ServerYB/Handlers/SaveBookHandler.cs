@@ -50,7 +50,7 @@ namespace ServerYB.Handlers
                 }
                 else
                 {
-                    if (wasOrdering && book.PreOrders.Count(o => (!o.verisignResultCode.HasValue || o.verisignResultCode.Value == 0) && o.preOrderStatus != 210 && o.preOrderStatus != 8) > 0)
+                    if (wasOrdering && book.PreOrders.Count(o => (!o.verisignResultCode.HasValue || o.verisignResultCode.Value == 0) && o.preOrderStatus != (int)BatchRelease.PreOrderStatus.Cancelled && o.preOrderStatus != (int)BatchRelease.PreOrderStatus.Complete) > 0)
                     {
                         throw new Exception("Cannot disable ordering while there are outstanding pre-orders");
                     }

@@ -79,9 +79,9 @@ namespace ServerYB.Model {
 				thumbURL		= Store.NormalizeImageUrl(b.thumbnailURL, b.bookModifiedOn),
 				path			= b.bookPath,
 				lamination		= (LaminationType)(b.coverLamination ?? 0),
-				cover			= (CoverType)(b.coverType ?? 3),
+				cover			= (CoverType)(b.coverType ?? (int)CoverType.both),
 				yearEnding		= b.yearbookYearEnding ?? 0,
-				allSectionsLocked = ((b.flags & 0x40) > 0),
+				allSectionsLocked = ((b.flags & (int)BookStatus.allSectionsLocked) > 0),
 				AdviserEmail	= b.AdviserEmail,
 				AdviserFullName	= b.AdviserFullName,
 				retail			= new Styles<float> {

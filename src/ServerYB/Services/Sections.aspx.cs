@@ -31,7 +31,7 @@ namespace ServerYB.Services
 					if (Request["format"] == "json") {
 						List<string> names = new List<string>();
 						foreach (t_section s in _sections) {
-							if (s.type != 4 && s.type != 5)
+							if (s.type != (int)Model.SectionType.Unassigned && s.type != (int)Model.SectionType.Portrait)
 								names.Add(HttpUtility.HtmlEncode(s.title));
 						}
 

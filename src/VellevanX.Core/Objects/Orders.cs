@@ -179,7 +179,7 @@ namespace VellevanX.Core.Objects
             {
                 BatchID = batchID;
                 PreOrderCount = db.UserProjectStorePreOrders.Count(p => p.projectPK == projectPK && p.storeID == storeID && p.batchID == batchID
-                    && p.preOrderStatus != 8 && p.preOrderStatus != 210);
+                    && p.preOrderStatus != (int)BatchRelease.PreOrderStatus.Complete && p.preOrderStatus != (int)BatchRelease.PreOrderStatus.Cancelled);
             }
         }
     }
