@@ -18,7 +18,6 @@ public partial class FinalizeUserProjectPersonalization : System.Web.UI.Page
     {
         
         Response.ContentType = "text/xml";
-        string sContent = " ";
 
         try
         {
@@ -41,7 +40,7 @@ public partial class FinalizeUserProjectPersonalization : System.Web.UI.Page
             int orderType;
             bool res = userProject.FinalizePersonalizedPages(_projectID, accountTokenUnEncrypted.token.accountID, out orderType);
 
-            resultXML = ReturnCodesHelper.BuildResultXML(res ? ReturnCodes.SUCCESS : ReturnCodes.FAILURE, string.Format("<orderType>{0}</orderType>", (int)orderType));
+            resultXML = ReturnCodesHelper.BuildResultXML(res ? ReturnCodes.SUCCESS : ReturnCodes.FAILURE, string.Format("<orderType>{0}</orderType>", orderType));
         }
         catch (Exception ex)
         {

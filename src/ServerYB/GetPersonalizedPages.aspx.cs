@@ -140,11 +140,8 @@ public partial class GetPersonalizedPages : System.Web.UI.Page
     {
         try
         {
-            string chref = string.Empty;
             this._parentProjectID = long.Parse(Request.Params["parentProjectID"]);
-            chref = Request.Params["storeID"];
             this._storeID = Request.Params["storeID"];
-            chref = Request.Params["installationID"];
             this._installationID = new Guid(Request.Params["installationID"]);
 
             if (TokenHelper.CheckToken(Request.Params["token"], this._installationID, out this.accountTokenUnEncrypted, out this.resultXML) != ReturnCodes.SUCCESS)

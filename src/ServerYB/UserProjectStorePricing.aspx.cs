@@ -62,7 +62,7 @@ public partial class UserProjectStorePricing : System.Web.UI.Page
             {
                 resultXML = ReturnCodesHelper.BuildResultXML(ReturnCodes.FAILURE);
 
-                string pathString = System.IO.Path.Combine(VellevanX.Core.Utility.Pilot.Access["tempStoragePath"].ToString(), "FailedProjects");
+                string pathString = System.IO.Path.Combine(VellevanX.Core.Utility.Pilot.Access["tempStoragePath"], "FailedProjects");
                 if (!System.IO.Directory.Exists(pathString))
                 {
                     System.IO.Directory.CreateDirectory(pathString);

@@ -52,12 +52,12 @@ public partial class UserProjectUpdate : System.Web.UI.Page
 
             HttpPostedFile objFileSent = Request.Files["changeRequestXML"];
             byte[] bytes = new byte[objFileSent.ContentLength];
-            int nLength = objFileSent.InputStream.Read(bytes, 0,bytes.Length);
+            objFileSent.InputStream.Read(bytes, 0,bytes.Length);
 
             System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
             
             String contentEncoding = Request.Headers["Content-Encoding"];
-            sContent = Request.Headers["Content-Encoding"] == "gzip" ? Core.Helpers.CompressHelper.GZipDecompressToString(bytes, Core.Helpers.CompressHelper.TextEncoding.UTF8) : encoding.GetString(bytes);
+            sContent = contentEncoding == "gzip" ? Core.Helpers.CompressHelper.GZipDecompressToString(bytes, Core.Helpers.CompressHelper.TextEncoding.UTF8) : encoding.GetString(bytes);
 
             MD5 md5Hasher = new MD5CryptoServiceProvider();
             byte[] hashArray = md5Hasher.ComputeHash(bytes);

@@ -26,10 +26,6 @@ namespace ServerYB.Handlers
                 if (!string.IsNullOrEmpty(m_refundPKs))
                 {
                     List<string> refundPKs = m_refundPKs.Split(',').ToList();
-                    List<string> paypalrefunds = new List<string>();
-                    List<string> cintrefunds = new List<string>();
-                    List<string> verisignrefunds = new List<string>();
-                    List<string> brainTreerefunds = new List<string>();
                     PendingRefunds pendingRefunds = new PendingRefunds();
                     List<PendingRefundItem> items = pendingRefunds.GetPendingrefunds();
                     Regex ccPattern = new Regex(GetPaymentBridge.CCIdRegex);
@@ -52,8 +48,6 @@ namespace ServerYB.Handlers
                             {
                                 orderNumber = item.orderNumber;
                                 refundPK = item.refundPK;
-
-                                List<string> refunds = new List<string>();
 
                                 if (isIDDNotCanceled(orderNumber))
                                     result = $"Order {orderNumber} is an IDD order that has not been cancelled. It must be cancelled before a refund can be issued.";
@@ -151,12 +145,11 @@ namespace ServerYB.Handlers
                             result = refundIssued ? $"{ex.Message} - The refund for order {orderNumber} has been issued, but could not be marked as accepted"
                                 : $"{ex.Message} - No refund has been issued for {(!string.IsNullOrEmpty(orderNumber) ? orderNumber : refund)}";
                         }
-                        Dictionary<string, object> theObj = new Dictionary<string, object>()
+                        results.Add(new Dictionary<string, object>()
                         {
                             {"pk",refund},
                             {"result",result}
-                        };
-                        results.Add(theObj);
+                        });
                     }
 
                     retCode = ReturnCodes.Success;

@@ -21,17 +21,10 @@ namespace ServerYB.Handlers
             {
                 using (VellevanXDataContext db = VellevanXDataContext.GetInstance())
                 {
-                    long id = 0;
-                    long.TryParse(parameter["bookID"], out id);
-
-                    Guid storeID;
-                    Guid.TryParse(parameter["storeID"], out storeID);
-
                     Guid batchID;
                     Guid.TryParse(parameter["batchID"], out batchID);
 
                     UserProjectStorePreOrder upspo = new UserProjectStorePreOrder();
-                    ReturnCodes returnCodeFromPresQuery = ReturnCodes.UnknownError;
 
                     var preOrders = upspo.GetOrdersInBatch(batchID);
 

@@ -17,7 +17,6 @@ namespace ServerYB.Handlers
             string tempToken = parameter["tempToken"];
             string firstName = parameter["firstName"];
             string lastName = parameter["lastName"];
-            string ipAddress = context.Request.UserHostAddress;
             string siteID = parameter["siteID"];
 
             int emailSignup = 1;  //This determines the default value of this setting

@@ -123,7 +123,6 @@ namespace ServerYB.Handlers
                 {
                     LogException(ex);
                     response.returnCode = ReturnCodes.FAILURE;
-                    response.message = "Server Error";
                     response.message = ex.Message;
                     response.stackTrace = ex.StackTrace;
                 }
@@ -262,8 +261,7 @@ namespace ServerYB.Handlers
             {
                 if (image.Width > maxImageSize || image.Height > maxImageSize)
                 {
-                    Size ago = new Size(image.Width, image.Height);
-                    Size imgSize = Core.Helpers.ImageUtil.LimitDimensions(ago, maxImageSize);
+                    Size imgSize = Core.Helpers.ImageUtil.LimitDimensions(new Size(image.Width, image.Height), maxImageSize);
                     resizedImage = Core.Helpers.ImageUtil.ResizeImage(image, imgSize, true, false);
                 }
             }

@@ -67,12 +67,12 @@ namespace ServerYB.Handlers
 
                 if (book.orderEnabled)
                 {
-                    UpdateAddress(book, (short)UserStoreAddress.STORE_ADDRESS_PAYEE_TYPE, "pay");						
+                    UpdateAddress(book, UserStoreAddress.STORE_ADDRESS_PAYEE_TYPE, "pay");						
                 }
 
                 if (book.enableBulkShipping)
                 {
-					UpdateAddress(book, (short)UserStoreAddress.STORE_ADDRESS_SHIP_TO_TYPE, "ship");
+					UpdateAddress(book, UserStoreAddress.STORE_ADDRESS_SHIP_TO_TYPE, "ship");
                 }
 
                 db.SubmitChanges(ConflictMode.FailOnFirstConflict);

@@ -59,8 +59,7 @@ namespace ServerYB.Model {
 		public static List<BookCommon> Parse(IQueryable<VellevanX.Core.DBContext.BookDetail> query, HttpServerUtility server, CacheKey key) {
 			var books = new List<BookCommon>();
 			var first = (key != null && key.IsEmpty);
-			var query2 = query.ToList();
-			foreach (var b in query2) {
+			foreach (var b in query.ToList()) {
 				books.Add(Parse(b, server));
 				if (first) {
 					key.From(b);

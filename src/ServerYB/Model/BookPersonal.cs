@@ -31,7 +31,7 @@ namespace ServerYB.Model {
 		}
 
 		public static BookPersonal Parse(PersonalBookDetailsResult r) {
-			var b = new BookPersonal {
+			return new BookPersonal {
 				latestOrder		= r.orderDate,
 				latestPreOrder	= r.preOrderDate,
 				id				= r.personalProjectPK,
@@ -43,7 +43,6 @@ namespace ServerYB.Model {
 					softCover	= r.softPrice ?? 0.0f
 				}
 			};
-			return b;
 		}
 	}
 }

@@ -41,8 +41,8 @@ namespace ServerYB.Services.ThirdParty
                 DBEmailTemplate emailTemplate;
                 using (VellevanXDataContext db = new VellevanXDataContext(Pilot.Access["VellevanX"]))
                 {
-                    bookPlan = db.UserProjects.Where<UserProject>(userProject => userProject.pk == projectId).FirstOrDefault();
-                    list = db.UserProjectCollaborationRequests.Where(request => request.userProjectPK == projectId && request.requestStatus == true).ToList<UserProjectCollaborationRequest>();
+                    bookPlan = db.UserProjects.Where(userProject => userProject.pk == projectId).FirstOrDefault();
+                    list = db.UserProjectCollaborationRequests.Where(request => request.userProjectPK == projectId && request.requestStatus == true).ToList();
                     emailTemplate = db.DBEmailTemplates.Where(template => template.pk == "3PReview").FirstOrDefault();
                 }
                 if (bookPlan != null && list.Count > 0 && emailTemplate != null)
