@@ -16,17 +16,17 @@ public partial class School : System.Web.UI.Page
         if (!IsPostBack)
         {
             string schoolID = Request["id"];
-            DALSchool schoolAcct = new DALSchool();
+            DALSchool dalSchool = new DALSchool();
             string result = string.Empty;
 
             if ((schoolID != null) & (schoolID != string.Empty))
             {
-                result = schoolAcct.GetSchoolXML(long.Parse(schoolID));
+                result = dalSchool.GetSchoolXML(long.Parse(schoolID));
             }
             else
             {
                 string pattern = Request["pattern"];
-                result = schoolAcct.GetAvailableSchoolsXML(pattern != null ? pattern : string.Empty);
+                result = dalSchool.GetAvailableSchoolsXML(pattern != null ? pattern : string.Empty);
             }
 
             Response.Clear();

@@ -122,14 +122,14 @@ public partial class UserProjectUpdate : System.Web.UI.Page
         if (returnCode != ReturnCodes.SUCCESS)
         {
             VellevanX.Core.Utility.SaveLogs logs = new VellevanX.Core.Utility.SaveLogs();
-            StringBuilder _sbLog = new StringBuilder();
-            _sbLog.Append(string.Format("{0:MM/dd/yy H:mm:ss zzz}", DateTime.Now));
+            StringBuilder sbLog = new StringBuilder();
+            sbLog.Append(string.Format("{0:MM/dd/yy H:mm:ss zzz}", DateTime.Now));
             if (returnCode != ReturnCodes.SUCCESS)
-                _sbLog.Append(string.Format("Failed to update project {0} with error {1} for token {2}, URL: <{3}> <{4}>\r\n", _projectID, returnCode.ToString(), this.accountTokenUnEncrypted.token.accountID, Request.RawUrl, Request.QueryString.ToString()));
+                sbLog.Append(string.Format("Failed to update project {0} with error {1} for token {2}, URL: <{3}> <{4}>\r\n", _projectID, returnCode.ToString(), this.accountTokenUnEncrypted.token.accountID, Request.RawUrl, Request.QueryString.ToString()));
             else
-                _sbLog.Append(string.Format("Returning from update project {0} for token {2}, URL: <{3}> <{4}>\r\n", _projectID, returnCode.ToString(), this.accountTokenUnEncrypted.token.accountID, Request.RawUrl, Request.QueryString.ToString()));
-            _sbLog.Append(updater.sbLog.ToString());
-            logs.SaveLogToS3(_sbLog.ToString(), _projectID, this.accountTokenUnEncrypted.token.accountID, this.accountTokenUnEncrypted.token.installationID, Request.RawUrl, false);
+                sbLog.Append(string.Format("Returning from update project {0} for token {2}, URL: <{3}> <{4}>\r\n", _projectID, returnCode.ToString(), this.accountTokenUnEncrypted.token.accountID, Request.RawUrl, Request.QueryString.ToString()));
+            sbLog.Append(updater.sbLog.ToString());
+            logs.SaveLogToS3(sbLog.ToString(), _projectID, this.accountTokenUnEncrypted.token.accountID, this.accountTokenUnEncrypted.token.installationID, Request.RawUrl, false);
         }
 
         if (returnCode == ReturnCodes.CPS_CALL_COMPLETION_ERROR_1)

@@ -22,10 +22,10 @@ namespace ServerYB.Handlers
             string message = string.Empty;
             try
             {
-                string m_refundPKs = parameter["refundPKs"].Trim();
-                if (!string.IsNullOrEmpty(m_refundPKs))
+                string refundPKList = parameter["refundPKs"].Trim();
+                if (!string.IsNullOrEmpty(refundPKList))
                 {
-                    List<string> refundPKs = m_refundPKs.Split(',').ToList();
+                    List<string> refundPKs = refundPKList.Split(',').ToList();
                     PendingRefunds pendingRefunds = new PendingRefunds();
                     List<PendingRefundItem> items = pendingRefunds.GetPendingrefunds();
                     Regex ccPattern = new Regex(GetPaymentBridge.CCIdRegex);
@@ -39,7 +39,7 @@ namespace ServerYB.Handlers
                             continue;
                         string orderNumber = string.Empty;
                         int refundPK = 0;
-                        string id, verisignAuth = "";
+                        string id, refundResult = "";
                         bool refundIssued = false;
                         try
                         {
@@ -95,28 +95,28 @@ namespace ServerYB.Handlers
                                             VellevanX.Core.Utility.VerisignBridge verisign = new VellevanX.Core.Utility.VerisignBridge(order.PaymentGateway);
 
                                             verisign.MakeOneTimeRefund(id, 30, item.amount);
-                                            verisignAuth = verisign.ResponseMessage;
-                                            if (!verisignAuth.StartsWith("Approved:"))
+                                            refundResult = verisign.ResponseMessage;
+                                            if (!refundResult.StartsWith("Approved:"))
                                             {
-                                                throw new Exception("Verisign refund failed. Transaction result:\n" + verisignAuth);
+                                                throw new Exception("Verisign refund failed. Transaction result:\n" + refundResult);
                                             }
                                         }
                                         else if (btPattern.IsMatch(item.paymentResult))
                                         {
                                             id = btPattern.Match(item.paymentResult).Groups[1].Value;
                                             VellevanX.Core.Utility.BrainTreeBridge brainTree = new VellevanX.Core.Utility.BrainTreeBridge(isAssociationOrder: order.isYearbookPaymentProcessor);
-                                            if (!brainTree.SubmitRefund(id, ref verisignAuth, Math.Abs(item.amount - item.orderTotal) < 0.1 ? 0.0 : item.amount))
+                                            if (!brainTree.SubmitRefund(id, ref refundResult, Math.Abs(item.amount - item.orderTotal) < 0.1 ? 0.0 : item.amount))
                                             {
-                                                throw new Exception("BrainTree refund failed. Transaction result:\n" + verisignAuth);
+                                                throw new Exception("BrainTree refund failed. Transaction result:\n" + refundResult);
                                             }
                                         }
                                         else if (ppPattern.IsMatch(item.paymentResult))
                                         {
                                             id = ppPattern.Match(item.paymentResult).Groups[1].Value;
                                             VellevanX.Core.Utility.PayPalBridge paypal = new VellevanX.Core.Utility.PayPalBridge(isAssociationOrder: order.isYearbookPaymentProcessor);
-                                            if (!paypal.SubmitRefund(id, orderNumber, ref verisignAuth, item.amount))
+                                            if (!paypal.SubmitRefund(id, orderNumber, ref refundResult, item.amount))
                                             {
-                                                throw new Exception("PayPal refund failed. Transaction result:\n" + verisignAuth);
+                                                throw new Exception("PayPal refund failed. Transaction result:\n" + refundResult);
                                             }
                                         }
                                         else
@@ -125,7 +125,7 @@ namespace ServerYB.Handlers
                                         }
                                         refundIssued = true;
                                     }
-                                    SetRefundStatus(refundPK, 'A', verisignAuth);
+                                    SetRefundStatus(refundPK, 'A', refundResult);
                                     if (string.IsNullOrEmpty(result))
                                         result = $"Refund request for order {orderNumber} accepted, refund issued successfully.";
                                 }
@@ -141,7 +141,7 @@ namespace ServerYB.Handlers
                         catch (Exception ex)
                         {
                             if (refundPK > 0 && !refundIssued)
-                                SetRefundStatus(refundPK, 'P', verisignAuth);
+                                SetRefundStatus(refundPK, 'P', refundResult);
                             result = refundIssued ? $"{ex.Message} - The refund for order {orderNumber} has been issued, but could not be marked as accepted"
                                 : $"{ex.Message} - No refund has been issued for {(!string.IsNullOrEmpty(orderNumber) ? orderNumber : refund)}";
                         }

@@ -27,13 +27,13 @@ namespace ServerYB.Handlers {
 					string bookPath = context.Request["bookPath"];
 					if (!string.IsNullOrEmpty(storePath) && !string.IsNullOrEmpty(bookPath)) {
 						using (var db = VellevanXDataContext.GetInstance()) {
-							ISingleResult<GetBookTransactionsResult> assets;
+							ISingleResult<GetBookTransactionsResult> transactions;
 							var store = db.UserStores.FirstOrDefault(us => us.userID == userID && us.pathLowerCase == storePath.ToLower());
 							var bookStore = store == null ? null : db.UserProjectStores.FirstOrDefault(ups => ups.storeID == store.id && ups.pathLowerCase == bookPath.ToLower());
 							var book = bookStore == null ? null : db.UserProjects.FirstOrDefault(up => up.pk == bookStore.projectPK);
 							if (book != null) {
-								assets = db.GetBookTransactions(book.pk);									
-								result = Newtonsoft.Json.JsonConvert.SerializeObject(assets);								
+								transactions = db.GetBookTransactions(book.pk);									
+								result = Newtonsoft.Json.JsonConvert.SerializeObject(transactions);								
 							} else {
 								throw new ApplicationException("The BookStore project record could not be found.");
 							}

@@ -182,37 +182,37 @@ namespace ServerYB.Handlers
 
         private void UpdateBookOptions(List<long> list)
         {
-            VellevanX.Core.DBContext.VellevanXDataContext DB = new VellevanX.Core.DBContext.VellevanXDataContext(Global.ConnectionString);
-            VellevanX.Core.DBContext.UserProject UP = null;
-            Project BM = null;
+            VellevanX.Core.DBContext.VellevanXDataContext db = new VellevanX.Core.DBContext.VellevanXDataContext(Global.ConnectionString);
+            VellevanX.Core.DBContext.UserProject userProject = null;
+            Project project = null;
             CoverType covers = CoverType.none;
 
             foreach (long pk in list)
             {
-                UP = DB.UserProjects.FirstOrDefault(p => p.pk == pk);
-                BM = LoadBookXML(UP.pk);
+                userProject = db.UserProjects.FirstOrDefault(p => p.pk == pk);
+                project = LoadBookXML(userProject.pk);
 
                 // project preferences has the old covertype (bool)
                 covers = CoverType.none;
-                if (BM != null)
+                if (project != null)
                 {
-                    if (BM.preferences.coverType.hard.ToLower() == "true")
+                    if (project.preferences.coverType.hard.ToLower() == "true")
                         covers = CoverType.hard;
-                    if (BM.preferences.coverType.soft.ToLower() == "true")
+                    if (project.preferences.coverType.soft.ToLower() == "true")
                         covers = (covers == CoverType.hard) ? CoverType.both : CoverType.soft;
-                    if (BM.preferences.coverType.eBookSpecified && BM.preferences.coverType.eBook)
+                    if (project.preferences.coverType.eBookSpecified && project.preferences.coverType.eBook)
                         covers |= CoverType.eBook;
                 }
 
-                if (UP.UserProjectOption != null)
+                if (userProject.UserProjectOption != null)
                 {
-                    UP.UserProjectOption.coverOptions = (int)covers;
+                    userProject.UserProjectOption.coverOptions = (int)covers;
                 }
                 else
                 {
-                    DB.UserProjectOptions.InsertOnSubmit(new VellevanX.Core.DBContext.UserProjectOption
+                    db.UserProjectOptions.InsertOnSubmit(new VellevanX.Core.DBContext.UserProjectOption
                     {
-                        userProjectPK = UP.pk,
+                        userProjectPK = userProject.pk,
                         coverOptions = (int)covers,
                     });
                 }
@@ -220,7 +220,7 @@ namespace ServerYB.Handlers
 
             try
             {
-                DB.SubmitChanges(System.Data.Linq.ConflictMode.ContinueOnConflict);
+                db.SubmitChanges(System.Data.Linq.ConflictMode.ContinueOnConflict);
             }
             catch (Exception ex)
             {
@@ -280,11 +280,11 @@ namespace ServerYB.Handlers
             {
                 try
                 {
-                    S3Bucket t3bucket = new S3Bucket();
-                    t3bucket.GetS3Bucket(t3bucket.bucketUserAsset, ref t3bucket);
-                    ThreeSharpWrapper s3Wrapper = new ThreeSharpWrapper(t3bucket.accessKeyID, t3bucket.secretAccessKey);
+                    S3Bucket bucket = new S3Bucket();
+                    bucket.GetS3Bucket(bucket.bucketUserAsset, ref bucket);
+                    ThreeSharpWrapper s3Wrapper = new ThreeSharpWrapper(bucket.accessKeyID, bucket.secretAccessKey);
 
-                    s3Wrapper.AddFileObject(t3bucket.bucketName, s3Path, path);
+                    s3Wrapper.AddFileObject(bucket.bucketName, s3Path, path);
                     success = true;
                 }
                 catch (ThreeSharpException)
@@ -333,11 +333,11 @@ namespace ServerYB.Handlers
 
         protected String LoadBookContent(long pk)
         {
-            DALUserProject DALUserProjectReference = new DALUserProject();
+            DALUserProject dalUserProject = new DALUserProject();
 
-            ReturnCodes Code = ReturnCodes.FAILURE;
-            String content = DALUserProjectReference.GetUserProjectFromCache(pk, out Code);
-            if (Code != ReturnCodes.SUCCESS)
+            ReturnCodes code = ReturnCodes.FAILURE;
+            String content = dalUserProject.GetUserProjectFromCache(pk, out code);
+            if (code != ReturnCodes.SUCCESS)
                 return null;
 
             return content;

@@ -70,7 +70,7 @@ namespace ServerYB.Model {
 		}
 
 		public static BookCommon Parse(VellevanX.Core.DBContext.BookDetail b, HttpServerUtility server) {
-			var t = new BookCommon {
+			var book = new BookCommon {
 				id				= b.projectPK,
 				title			= server.UrlEncode(b.projectTitle),
 				ownerID			= b.bookOwnerID,
@@ -90,20 +90,20 @@ namespace ServerYB.Model {
 				}
 			};
 			if (!string.IsNullOrEmpty(b.storeName)) { // store details are only set for a store entry
-				t.storeName				= server.UrlEncode(b.storeName);
-				t.storeLogoURL			= Store.NormalizeImageUrl(b.storeLogoUrl, b.storeModifiedOn);
-				t.storeID				= b.storeID;
-				t.storePath				= b.storePath;
-				t.storeOwnerID			= b.storeOwnerID;
-				t.canPersonalize		= b.enablePersonalization.Value;
-				t.ordering = new Ordering {
+				book.storeName				= server.UrlEncode(b.storeName);
+				book.storeLogoURL			= Store.NormalizeImageUrl(b.storeLogoUrl, b.storeModifiedOn);
+				book.storeID				= b.storeID;
+				book.storePath				= b.storePath;
+				book.storeOwnerID			= b.storeOwnerID;
+				book.canPersonalize		= b.enablePersonalization.Value;
+				book.ordering = new Ordering {
 					type				= (OrderType)b.orderType.Value,
 					enabled				= b.orderEnabled ?? false,
 					hasOrders			= b.hasOrders ?? false,
 					hasPreOrders		= b.hasPreOrders ?? false
 				};
 			}
-			return t;
+			return book;
 		}
 	}
 }

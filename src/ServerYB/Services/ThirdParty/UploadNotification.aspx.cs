@@ -54,11 +54,11 @@ namespace ServerYB.Services.ThirdParty
                     recipients.AddRange(list.Where(r => r.userRole == photoeditor));
                     string advisor = Enum.GetName(typeof(UserRole.UserRoleTypes), UserRole.UserRoleTypes.ADVISOR);
                     recipients.AddRange(list.Where(r => r.userRole == advisor));
-                    foreach (UserProjectCollaborationRequest rep in recipients)
+                    foreach (UserProjectCollaborationRequest recipient in recipients)
                     {
                         string subject = contributorName + " added photos to " + bookPlan.projectTitle;
                         StringBuilder sb = new StringBuilder(emailTemplate.bodyText);
-                        sb.Replace("@@recipientName@@", rep.firstName);
+                        sb.Replace("@@recipientName@@", recipient.firstName);
                         sb.Replace("@@contibutorName@@", HttpUtility.HtmlEncode(contributorName));
                         sb.Replace("@@BookTitle@@", HttpUtility.HtmlEncode(bookPlan.projectTitle));
                         sb.Replace("@@reviewLink@@", url);
@@ -67,7 +67,7 @@ namespace ServerYB.Services.ThirdParty
                         email.creationTimestamp = System.DateTime.Now;
                         email.fromAddress = "Yearbook Notifications<noreply@yearbooks.example>";
                         email.senderAddress = contributorName + "<" + contributorEmail + ">";
-                        email.toAddresses = rep.emailAddress;
+                        email.toAddresses = recipient.emailAddress;
                         email.htmlBody = true;
                         email.subject = subject;
                         email.emailType = "Third Party Image Upload";
