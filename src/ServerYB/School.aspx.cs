@@ -19,7 +19,7 @@ public partial class School : System.Web.UI.Page
             DALSchool dalSchool = new DALSchool();
             string result = string.Empty;
 
-            if ((schoolID != null) & (schoolID != string.Empty))
+            if ((schoolID != null) && (schoolID != string.Empty))
             {
                 result = dalSchool.GetSchoolXML(long.Parse(schoolID));
             }

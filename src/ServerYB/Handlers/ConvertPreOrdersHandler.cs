@@ -24,9 +24,9 @@ namespace ServerYB.Handlers
                     Guid batchID;
                     Guid.TryParse(parameter["batchID"], out batchID);
 
-                    UserProjectStorePreOrder upspo = new UserProjectStorePreOrder();
+                    UserProjectStorePreOrder preOrder = new UserProjectStorePreOrder();
 
-                    var preOrders = upspo.GetOrdersInBatch(batchID);
+                    var preOrders = preOrder.GetOrdersInBatch(batchID);
 
                     bool batchComplete = preOrders == null ? false : preOrders.FirstOrDefault(p => p.PreOrderStatus == BatchRelease.STATUS_COMPLETE) != null;
                     response.returnCode = batchComplete ? ReturnCodes.OK : ReturnCodes.ActionFailed;
@@ -51,14 +51,14 @@ namespace ServerYB.Handlers
                         string eYearbookRelease = parameter["eYearbookRelease"]; //this parameter indicates if its an eYearbook book pre-order
                         string currencyCode = parameter["currencyCode"];
 
-                        var upspo = new UserProjectStorePreOrder();
+                        var preOrder = new UserProjectStorePreOrder();
                         var queue = new PreOrderQueueSummary();
                         queue.LoadPreOrderQueueSummary(id, storeID, Guid.Parse(batchID));
                         queue.BatchID = Guid.Parse(batchID);
                         queue.SendInvoiceEmail = sendInvoice;
                         queue.PaymentGateway = paymentGateway;
 
-                        upspo.ConvertPreOrder(id, batchID, eYearbookRelease, queue, ref response.returnCode);
+                        preOrder.ConvertPreOrder(id, batchID, eYearbookRelease, queue, ref response.returnCode);
 
                         //Update tables for book clean-up
                         if (response.returnCode == ReturnCodes.OK)
